@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using BoatRepository.Interfaces;
 using BoatRepository.Service;
 using MongoDB.Driver;
 using Models;

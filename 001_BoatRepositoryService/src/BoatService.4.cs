@@ -797,7 +797,7 @@ namespace BoatRepository.Service
                             {
                                 // The GPS time goes through ParseUtc so that ArrivalTime is
                                 // comparable across boats.
-                                var parsedArrivalTime = ParseUtc(latestGPS.ReceivedTime);
+                                var parsedArrivalTime = ParseUtc(latestGPS.ReceivedTime.ToString());
 
                                 var boatStatus = "Disable";
                                 var cellularStatus = "Disable";
@@ -843,7 +843,7 @@ namespace BoatRepository.Service
 
                         if (latestGPS2 != null)
                         {
-                            var parsedArrivalTime = ParseUtc(latestGPS2.ReceivedTime);
+                            var parsedArrivalTime = ParseUtc(latestGPS2.ReceivedTime.ToString());
 
                             var boatStatus = "Disable";
                             var cellularStatus = "Disable";

@@ -5,11 +5,7 @@ using Microsoft.Extensions.Configuration;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Linq;
-using BoatRepository.Models;
-using Models.rmq_subscription_payload;
-using BoatRepository.Service.Utilities;
 using MongoDBContext;
-using static BoatRepository.RFC_Constants;
 
 namespace BoatRepository.Service
 {

@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 
 namespace BoatRepository.Service
 {
-    public class BoatService : IBoatService
+    public partial class BoatService : IBoatService
     {
         #region Vessel Listing
 

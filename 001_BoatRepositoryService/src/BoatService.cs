@@ -23,6 +23,10 @@ namespace BoatRepository.Service
         private readonly IMongoCollection<Group> _groupModel;
         private readonly IMongoCollection<SubscriptionModel> _Subscription;
         private readonly IMongoCollection<KeepAliveData> _KeepAlivedata;
+        private readonly IMongoCollection<RegionBoatModel> _regionBoat;
+        private readonly IMongoCollection<FleetModel> _fleetModel;
+        private readonly IMongoCollection<BoatRelation> _boatrelation;
+        private readonly IMongoCollection<TimelineSavedData> _TimelineSave;
         private readonly IConfiguration _configuration;
         public BoatService(MongoDbConnection mongoDbConnection, IConfiguration configuration)
         {
@@ -39,6 +43,10 @@ namespace BoatRepository.Service
             _Eventdata = mongoDbConnection.Eventdata;
             _KeepAlivedata = mongoDbConnection.KeepAlivedata;
             _Subscription = mongoDbConnection.Subscriptiondata;
+            _regionBoat = mongoDbConnection.RegionBoat;
+            _fleetModel = mongoDbConnection.Fleets;
+            _boatrelation = mongoDbConnection.BoatRelations;
+            _TimelineSave = mongoDbConnection.TimelineSave;
         }
 
        
@@ -98,6 +106,18 @@ namespace BoatRepository.Service
         public async Task<string> GetNextSUBIdAsync()
         {
             var ids = (await _Subscription.Find(FilterDefinition<SubscriptionModel>.Empty).Project(u => u.SubscriptionID).ToListAsync())
+                      .Where(id => int.TryParse(id, out _))
+                      .Select(int.Parse);
+
+            int maxNum = ids.Any() ? ids.Max() : 0;
+            return (maxNum + 1).ToString();
+        }
+        /// <summary>
+        /// Same scheme for region-history rows: the largest numeric RegionTransID plus one.
+        /// </summary>
+        public async Task<string> GetNextTransIdAsync()
+        {
+            var ids = (await _regionBoat.Find(FilterDefinition<RegionBoatModel>.Empty).Project(r => r.RegionTransID).ToListAsync())
                       .Where(id => int.TryParse(id, out _))
                       .Select(int.Parse);
 

@@ -123,7 +123,7 @@ namespace DeviceRepository.Service
         RoomStatus GetRoomStatus(string BoatID);
 
         //dataService
-        WeatherData GetWeatherFromKeepAlive(string boatId);
+        WST GetWeatherFromKeepAlive(string boatId);
 
     }
 }

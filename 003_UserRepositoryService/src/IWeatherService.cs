@@ -7,11 +7,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using Helper;
 using Models;
 using System.Net.Http;
 using System.Text.Json;
-using NotificationsMobile;
 using FirebaseAdmin.Messaging;
 
 namespace UserRepository.Service

@@ -18,6 +18,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Role = Models.Role;
+using Group = Models.Group;
 
 namespace UserRepository.Service
 {

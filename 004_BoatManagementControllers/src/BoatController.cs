@@ -77,7 +77,7 @@ namespace BoatManagement.Controllers
                     Log.writelog(boatModel.DeviceID + " - MAC ID cannot be Empty");
                     return Ok(new { success = false, message = boatModel.DeviceID + " - MAC ID cannot be Empty" });
                 }
-                var BoatName = await _boatService.InsertBoat(boatModel);
+                var BoatName = await _boatService.InsertBoatAsync(boatModel);
                 Log.writelog(BoatName + " - Boat inserted successfully");
                 return Ok(new { success = true, message = boatModel.BoatName + " - Boat inserted successfully" });
             }
@@ -506,7 +506,6 @@ namespace BoatManagement.Controllers
                     return Ok("No Record Found.");
                 }
 
-                ExcelPackage.License.SetNonCommercialPersonal("Dorrevio-Tech International");
                 using var package = new ExcelPackage();
                 var worksheet = package.Workbook.Worksheets.Add("Boats Report");
 
@@ -741,7 +740,6 @@ namespace BoatManagement.Controllers
                     return Ok("No Record Found.");
                 }
 
-                ExcelPackage.License.SetNonCommercialPersonal("Dorrevio-Tech International");
                 using (var package = new ExcelPackage())
                 {
                     var worksheet = package.Workbook.Worksheets.Add("Subscription Report");

@@ -21,7 +21,6 @@ using System.IO;
 using DeviceRepository;
 using System.Text.Json;
 using System.Net.Http.Headers;
-using DeviceRepository.Repository;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.Extensions.Logging;
@@ -174,7 +173,6 @@ namespace DeviceManagement.Controllers
                     return Ok("No data available to export.");
                 }
 
-                ExcelPackage.License.SetNonCommercialPersonal("Dorrevio-Tech International");
 
                 using (ExcelPackage package = new ExcelPackage())
                 {

@@ -1,3 +1,5 @@
+using BoatRepository.Service;
+using DeviceRepository.Service;
 using Hangfire;
 using Hangfire.MemoryStorage;
 using Microsoft.AspNetCore.Builder;
@@ -52,6 +54,8 @@ namespace UserManagement
             // Register the UserService with its interface
             services.AddScoped<IUserService, UserService>();
             services.AddScoped<INotificationService, NotificationService>();
+            services.AddScoped<IBoatService, BoatService>();
+            services.AddScoped<IDeviceService, DeviceService>();
 
             // Register WeatherService with HttpClient
             services.AddHttpClient<IWeatherService, WeatherService>();

@@ -165,7 +165,7 @@ namespace Models
         public string UpdatedOn { get; set; }
     }
 
-    public class PostWeatherRequest
+    public class PostOutgoingRequest
     {
         /// <summary>
         /// A request can name several devices at once.
@@ -175,7 +175,7 @@ namespace Models
         public string BoatID { get;  set; }
     }
 
-    public class GPS
+    public class GPSEntry
     {
         public int SerialNo { get; set; }
         public string BoatID { get; set; }

@@ -12,6 +12,7 @@ using MongoDBContext;
 using System.IO;
 using Microsoft.Extensions.Configuration;
 using System.Text.RegularExpressions;
+using Group = Models.Group;
 
 namespace UserManagement.Controllers
 {

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using DeviceRepository.Service;
+using Microsoft.Extensions.Configuration;
+using Models;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using MongoDBContext;
+
+namespace UserRepository.Service
+{
+    /// <summary>
+    /// Weather for the boats from the StormGlass point API ("sg" source), stored per boat and
+    /// sent to the boats' devices as '$'-separated messages.
+    /// </summary>
+    public class WeatherService : IWeatherService
+    {
+        private const string Params = "airTemperature,pressure,humidity,windSpeed,windDirection,cloudCover,precipitation,waveHeight,visibility,waterTemperature";
+
+        private readonly HttpClient _httpClient;
+        private readonly IConfiguration _configuration;
+        private readonly IMongoCollection<BoatModel> _boatModel;
+        private readonly IMongoCollection<UserModels> _usersCollection;
+        private readonly IMongoCollection<BoatWeather> _boatWeather;
+        private readonly IMongoCollection<KeepAliveData> _KeepAlivedata;
+        private readonly IMongoCollection<TableReceivedMessage> _SosNotification;
+        private readonly IMongoCollection<AlertEventData> _Alertdata;
+        private readonly IMongoCollection<EventData> _Eventdata;
+        private readonly IMongoCollection<ForwardMessageData> _forwardMessages;
+        private readonly IMongoCollection<OutgoingmessageData> _outgoingMessages;
+        private readonly Log Log = new Log();
+
+        public WeatherService(HttpClient httpClient, MongoDbConnection mongoDbConnection, IConfiguration configuration)
+        {
+            _httpClient = httpClient;
+            _configuration = configuration;
+            _boatModel = mongoDbConnection.boatmodel;
+            _usersCollection = mongoDbConnection._usersCollection;
+            _boatWeather = mongoDbConnection.BoatWeather;
+            _KeepAlivedata = mongoDbConnection.KeepAlivedata;
+            _SosNotification = mongoDbConnection.sosNotification;
+            _Alertdata = mongoDbConnection.Alertdata;
+            _Eventdata = mongoDbConnection.Eventdata;
+            _forwardMessages = mongoDbConnection.forwardMessageData;
+            _outgoingMessages = mongoDbConnection.OutgoingMessages;
+        }
+
+        public async Task SyncWeatherForAllBoatsAsync(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            var boats = await _boatModel.Find(b => b.IsActive == true).ToListAsync(cancellationToken);
+            foreach (var boat in boats)
+            {
+                try
+                {
+                    await FetchWeatherAsync(boat, cancellationToken);
+                }
+                catch (Exception ex)
+                {
+                    Log.writelog($"Weather sync failed for {boat.BoatID}: {ex.Message}");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Fetches and stores the weather of one boat now; null when the boat or its position is
+        /// unknown.
+        /// </summary>
+        public async Task<BoatWeather> GetWeatheryBoatID(string boatId)
+        {
+            var boat = await _boatModel.Find(b => b.BoatID == boatId && b.IsActive == true).FirstOrDefaultAsync();
+            return boat == null ? null : await FetchWeatherAsync(boat, CancellationToken.None);
+        }
+
+        public async Task<BoatWeather> GetWeatherDatabyBoatID(string boatId)
+        {
+            return await _boatWeather.Find(w => w.BoatID == boatId).FirstOrDefaultAsync();
+        }
+
+        public async Task<List<WeatherBoat>> GetallWeatherBoatlistByUserID(string UserID)
+        {
+            var user = await _usersCollection.Find(u => u.UserId == UserID && u.IsActive == true).FirstOrDefaultAsync();
+            if (user == null)
+                return new List<WeatherBoat>();
+            var boatIds = (user.BoatID ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(b => b.Trim()).ToList();
+            var boats = await _boatModel.Find(b => b.IsActive == true && (user.RoleId == "2" || boatIds.Contains(b.BoatID))).ToListAsync();
+            var ids = boats.Select(b => b.BoatID).ToList();
+            var weather = await _boatWeather.Find(w => ids.Contains(w.BoatID)).ToListAsync();
+            return weather.Select(w => new WeatherBoat
+            {
+                BoatId = w.BoatID,
+                BoatName = boats.First(b => b.BoatID == w.BoatID).BoatName,
+                Latitude = w.Weather.Latitude,
+                Longitude = w.Weather.Longitude,
+                UpdatedOn = w.UpdatedOn
+            }).ToList();
+        }
+
+        /// <summary>
+        /// The weather of the coming hour for the boat's device:
+        /// yyyyMMddHH$air temperature$pressure$humidity$wind speed$wind direction$cloud cover$precipitation$wave height.
+        /// </summary>
+        public async Task<List<InsertMessageResponse>> InsertWeathermessage(string boatID, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            var (boat, weather) = await GetTodaysWeatherAsync(boatID);
+            var hour = weather?.Weather?.Hourly?
+                .Where(h => DateTime.Parse(h.Time, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal) >= DateTime.UtcNow.AddHours(-1))
+                .FirstOrDefault();
+            if (hour == null)
+                return new List<InsertMessageResponse>();
+            var message = string.Join("$", DateTime.Parse(hour.Time, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).ToString("yyyyMMddHH"),
+                Format(hour.AirTemperature), Format(hour.Pressure), Format(hour.Humidity), Format(hour.WindSpeed),
+                Format(hour.WindDirection), Format(hour.CloudCover), Format(hour.Precipitation), Format(hour.WaveHeight));
+            return await QueueAsync(boat, message, "Weather");
+        }
+
+        /// <summary>
+        /// Today's averages for the boat's device, queued for its next keep-alive:
+        /// yyyyMMdd$water temperature$pressure$humidity$wind speed$wind minimum$wind maximum$wind direction$cloud cover$precipitation.
+        /// </summary>
+        public async Task<List<InsertMessageResponse>> InsertAverageWeathermessage(string boatID, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            var (boat, weather) = await GetTodaysWeatherAsync(boatID);
+            var day = weather?.Weather?.Forecast?.FirstOrDefault();
+            if (day == null)
+                return new List<InsertMessageResponse>();
+            var message = string.Join("$", DateTime.ParseExact(day.Date, "dd-MM-yyyy", CultureInfo.InvariantCulture).ToString("yyyyMMdd"),
+                Format(day.waterTemperature), day.AirPressure.ToString(CultureInfo.InvariantCulture), Format(day.Humidity),
+                Format(day.WindSpeed), Format(day.WindSpeedMin), Format(day.WindSpeedMax), Format(day.WindDirection),
+                Format(day.CloudCover), Format(day.Precipitation));
+            return await QueueAsync(boat, message, "AverageWeather");
+        }
+
+        private static string Format(double value) => Math.Round(value, 1).ToString(CultureInfo.InvariantCulture);
+
+        private async Task<(BoatModel, BoatWeather)> GetTodaysWeatherAsync(string boatID)
+        {
+            var boat = await _boatModel.Find(b => b.BoatID == boatID && b.IsActive == true).FirstOrDefaultAsync();
+            if (boat == null)
+                return (null, null);
+            var weather = await GetWeatherDatabyBoatID(boatID);
+            if (weather == null || !DateTime.TryParse(weather.UpdatedOn, out var updatedOn) || updatedOn.Date != DateTime.UtcNow.Date)
+                weather = await FetchWeatherAsync(boat, CancellationToken.None);
+            return (boat, weather);
+        }
+
+        private async Task<List<InsertMessageResponse>> QueueAsync(BoatModel boat, string message, string messageType)
+        {
+            var owner = await _usersCollection.Find(u => u.UserId == boat.OwnerId).FirstOrDefaultAsync();
+            var queued = await DeviceService.QueueMessageAsync(_forwardMessages, _outgoingMessages, boat, owner, message, messageType, messageType);
+            return new List<InsertMessageResponse> { queued };
+        }
+
+        private async Task<BoatWeather> FetchWeatherAsync(BoatModel boat, CancellationToken cancellationToken)
+        {
+            var location = GetBoatLocation(boat);
+            if (location.Latitude == null || location.Longitude == null)
+                return null;
+
+            var start = DateTime.UtcNow.Date;
+            var url = $"{_configuration["Weather:BaseUrl"]}?lat={location.Latitude.Value.ToString(CultureInfo.InvariantCulture)}" +
+                      $"&lng={location.Longitude.Value.ToString(CultureInfo.InvariantCulture)}&params={Params}" +
+                      $"&start={new DateTimeOffset(start).ToUnixTimeSeconds()}&end={new DateTimeOffset(start.AddDays(3)).ToUnixTimeSeconds()}&source=sg";
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.TryAddWithoutValidation("Authorization", _configuration["Weather:ApiKey"]);
+            using var response = await _httpClient.SendAsync(request, cancellationToken);
+            response.EnsureSuccessStatusCode();
+            var hours = (await response.Content.ReadFromJsonAsync<StormGlassResponse>(cancellationToken))?.Hours ?? new List<StormGlassHour>();
+
+            var existing = await GetWeatherDatabyBoatID(boat.BoatID);
+            var weather = new BoatWeather
+            {
+                Id = existing?.Id ?? ObjectId.GenerateNewId().ToString(),
+                BoatID = boat.BoatID,
+                UpdatedOn = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
+                Weather = new BoatWeatherPacket
+                {
+                    BoatId = boat.BoatID,
+                    Latitude = location.Latitude.Value,
+                    Longitude = location.Longitude.Value,
+                    WeatherDate = start.ToString("dd-MM-yyyy"),
+                    Hourly = hours.Select(h => new HourlyWeather
+                    {
+                        Time = h.Time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                        AirTemperature = h.AirTemperature?.Value ?? 0,
+                        Pressure = h.pressure?.Value ?? 0,
+                        Humidity = h.Humidity?.Value ?? 0,
+                        WindSpeed = h.WindSpeed?.Value ?? 0,
+                        WindDirection = h.WindDirection?.Value ?? 0,
+                        CloudCover = h.CloudCover?.Value ?? 0,
+                        Precipitation = h.Precipitation?.Value ?? 0,
+                        WaveHeight = h.WaveHeight?.Value ?? 0,
+                        Visibility = h.Visibility?.Value ?? 0,
+                        WaterTemperature = h.WaterTemperature?.Value ?? 0
+                    }).ToList(),
+                    Forecast = hours.GroupBy(h => h.Time.ToUniversalTime().Date).Select(day => new ForecastAverage
+                    {
+                        Date = day.Key.ToString("dd-MM-yyyy"),
+                        waterTemperature = Math.Round(day.Average(h => h.WaterTemperature?.Value ?? 0), 2),
+                        AirPressure = (int)Math.Round(day.Average(h => h.pressure?.Value ?? 0)),
+                        Humidity = Math.Round(day.Average(h => h.Humidity?.Value ?? 0), 2),
+                        WindSpeed = Math.Round(day.Average(h => h.WindSpeed?.Value ?? 0), 2),
+                        WindSpeedMin = day.Min(h => h.WindSpeed?.Value ?? 0),
+                        WindSpeedMax = day.Max(h => h.WindSpeed?.Value ?? 0),
+                        WindDirection = Math.Round(day.Average(h => h.WindDirection?.Value ?? 0), 2),
+                        CloudCover = Math.Round(day.Average(h => h.CloudCover?.Value ?? 0), 2),
+                        Precipitation = Math.Round(day.Average(h => h.Precipitation?.Value ?? 0), 2)
+                    }).ToList()
+                }
+            };
+            await _boatWeather.ReplaceOneAsync(w => w.BoatID == boat.BoatID, weather, new ReplaceOptions { IsUpsert = true }, cancellationToken);
+            return weather;
+        }
+
+        /// <summary>
+        /// The boat's latest active position, worked out as BoatService.GetLatestActiveGPS does:
+        /// the newest of its device's "$A" keep-alive and its active SOS, alert and event fixes.
+        /// </summary>
+        private BoatLocationInfo GetBoatLocation(BoatModel boat)
+        {
+            var fixes = new List<(DateTime Time, string Latitude, string Longitude)>();
+            var keepAlive = _KeepAlivedata.Find(k => k.BoatID == boat.BoatID && k.MAC == boat.DeviceID && k.GPS.Contains("$A"))
+                .SortByDescending(k => k.CurrentTimeStamp).FirstOrDefault();
+            if (keepAlive != null)
+            {
+                var parts = keepAlive.GPS.Split('$');
+                fixes.Add((ParseTime(keepAlive.CurrentTimeStamp), parts[0], parts[1]));
+            }
+            var sos = _SosNotification.Find(s => s.BoatID == boat.BoatID && s.locationstatus == "Active")
+                .SortByDescending(s => s.GeneratedDeviceTime).FirstOrDefault();
+            if (sos != null)
+                fixes.Add((ParseTime(sos.GeneratedDeviceTime), sos.Latitude, sos.Longitude));
+            var alert = _Alertdata.Find(a => a.BoatID == boat.BoatID && a.locationstatus == "Active")
+                .SortByDescending(a => a.CurrentTimeStamp).FirstOrDefault();
+            if (alert != null)
+                fixes.Add((ParseTime(alert.CurrentTimeStamp), alert.CurrentLatitude, alert.CurrentLongitude));
+            var evt = _Eventdata.Find(e => e.BoatID == boat.BoatID && e.locationstatus == "Active")
+                .SortByDescending(e => e.CurrentTimeStamp).FirstOrDefault();
+            if (evt != null)
+                fixes.Add((ParseTime(evt.CurrentTimeStamp), evt.CurrentLatitude, evt.CurrentLongitude));
+
+            var latest = fixes.OrderByDescending(f => f.Time).FirstOrDefault();
+            return new BoatLocationInfo
+            {
+                BoatID = boat.BoatID,
+                BoatName = boat.BoatName,
+                DeviceSerialNo = boat.DeviceSerialNo,
+                Latitude = double.TryParse(latest.Latitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var lat) ? lat : (double?)null,
+                Longitude = double.TryParse(latest.Longitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var lon) ? lon : (double?)null
+            };
+        }
+
+        private static DateTime ParseTime(string value) => DateTime.TryParse(value, out var time) ? time : DateTime.MinValue;
+    }
+}
