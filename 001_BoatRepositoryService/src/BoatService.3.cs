@@ -304,7 +304,7 @@ namespace BoatRepository.Service
                     if (subscriptionModel.TransactionStatus == "Success")
                     {
                         var currentDate = DateTime.Parse(subscriptionModel.TransactionDate);
-                        var existingValidity = DateTime.Parse(existingsubscription.Validity);         // Validity from DB
+                        var existingValidity = DateTime.ParseExact(existingsubscription.Validity, "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);        // Validity from DB
 
                         DateTime validity;
 
