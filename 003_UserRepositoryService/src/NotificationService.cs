@@ -82,7 +82,7 @@ namespace UserRepository.Service
                     return;
                 }
 
-                if (!DateTime.TryParse(subscription.Validity, out DateTime expiryDate))
+                if (!DateTime.TryParseExact(subscription.Validity, "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime expiryDate))
                 {
                     Log.writelog($"Invalid expiry date format for BoatID {boat.BoatID}");
                     return;
