@@ -360,6 +360,7 @@ namespace UserManagement.Controllers
                     Log.writelog($"ForgetPassword - Invalid mobile number: {userModel.MobileNo}");
                     return BadRequest("Invalid mobile number. Only digits allowed. ");
                 }
+                userModel.MobileNo = "+" + userModel.MobileNo;
                 var result = _userService.PasswordReset(userModel.MobileNo, userModel.NewPassword, userModel.ConfirmNewPassword);
                 if (result)
                 {

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Hangfire.Storage;
+using Models;
+using MongoDB.Driver;
+using UserRepository.Service;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    public class NotificationTests : IClassFixture<HostFixture>
+    {
+        private readonly HostFixture _host;
+
+        public NotificationTests(HostFixture host) => _host = host;
+
+        private async Task<List<TableReceivedMessage>> Received(string boatId, int count)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                var found = await _host.Db.sosNotification.Find(m => m.BoatID == boatId).SortBy(m => m.ReceiverID).ToListAsync();
+                if (found.Count >= count) return found;
+                await Task.Delay(50);
+            }
+            throw new TimeoutException("messages not stored");
+        }
+
+        private Task Satellite(BoatModel boat, string id, string message) => _host.Post("api/Notification/Notificationservice",
+            new { DeviceSerialNo = boat.DeviceSerialNo, ReceivedMessageID = id, ReceivedTime = DateTime.UtcNow, MessageType = message });
+
+        [Fact]
+        public async Task Satellite_messages_of_kinds_0_to_3_are_stored_by_kind()
+        {
+            var boat = await _host.RegisterBoat("+919833000001", "1", "sat-owner-key");
+            var stamp = DateTime.UtcNow.ToString("dd-MM-yyyy HH:mm:ss");
+
+            await Satellite(boat, "m1", $"{{13.1,80.2,A,{stamp} 16,2,0}}");
+            await Received(boat.BoatID, 1);
+            await Satellite(boat, "m2", $"{{13.1,80.2,A,{stamp} 16,2,1,0C}}");
+            await Received(boat.BoatID, 2);
+            await Satellite(boat, "m3", $"{{13.1,80.2,A,{stamp} 16,1,2,Net stuck}}");
+            await Received(boat.BoatID, 3);
+            await Satellite(boat, "m4", $"{{13.1,80.2,A,{stamp} 16,0,3,0,{DateTime.UtcNow:yyyyMMdd}}}");
+            var messages = await Received(boat.BoatID, 4);
+
+            Assert.Equal(new[] { "", "Engine failure in rough sea, require towing.", "Net stuck", "" }, messages.Select(m => m.AlertMessage));
+            Assert.Equal(new[] { "Voyage", "Voyage", "Arm", "Disarm" }, messages.Select(m => m.BoatStatus));
+            Assert.Equal("+05:30", messages[0].TimeZone);
+            Assert.Equal(DateTime.UtcNow.ToString("dd-MM-yyyy"), messages[3].WeatherRequestedDate);
+            Assert.Equal(2, _host.Pushes().Count(p => p.GetProperty("token").GetString() == "sat-owner-key" && p.GetProperty("title").GetString() == "SOS Alerts"));
+            for (int i = 0; i < 100 && !(await _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "Weather").AnyAsync()); i++)
+                await Task.Delay(50);
+            Assert.Equal("Queued", (await _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "Weather").FirstAsync()).MessageStatus);
+        }
+
+        [Fact]
+        public async Task A_users_notifications_are_listed_counted_read_and_deleted()
+        {
+            var boat = await _host.RegisterBoat("+919833000011", "1", "notify-key");
+            await _host.Post("api/Device/AlertsAndEvents", HostFixture.Packet("003", boat.DeviceID, "13$80$A", DateTime.UtcNow,
+                new { Msg = new[] { new Dictionary<string, string> { ["tps"] = "13$80", ["tts"] = "2026-01-01 10:00:00", ["ttp"] = "1", ["tnm"] = "Bilge", ["tpr"] = "EngineRoom" } } }));
+            await _host.Post("api/Device/SOSData", HostFixture.Packet("002", boat.DeviceID, "13$80$A", DateTime.UtcNow,
+                new { Msg = new[] { new Dictionary<string, string> { ["tps"] = "13$80", ["tts"] = "2026-01-01 10:00:00", ["sos"] = "1$08" } } }));
+            var sos = await Received(boat.BoatID, 1);
+
+            var alerts = await _host.Get($"api/Notification/GetNotificationsbyuserId?UserId={boat.OwnerId}&notificationType=1");
+            var sosList = await _host.Get($"api/Notification/GetNotificationsbyuserId?UserId={boat.OwnerId}&notificationType=3");
+            var counts = await _host.Get("api/Notification/GetNotificationsCount?UserId=" + boat.OwnerId);
+            var read = await _host.Post($"api/Notification/UpdateNotificationStatus?UserID={boat.OwnerId}&status=2&notificationtype=1");
+            var sosRead = await _host.Post($"api/Notification/UpdateNotificationStatusbyID?UserID={boat.OwnerId}&ReceiverID={sos[0].ReceiverID}&DeviceSerailNo={boat.DeviceSerialNo}");
+            var cleared = await _host.Post($"api/Notification/DeleteSOSNotification?RecieverID={sos[0].ReceiverID}&DeviceSerialNo={boat.DeviceSerialNo}&UserID={boat.OwnerId}");
+            var deleted = await _host.Post("api/Notification/DeleteNotification?UserID=" + boat.OwnerId);
+
+            Assert.Equal("Alert: Bilge", alerts.EnumerateArray().Single().GetProperty("alertName").GetString());
+            Assert.Equal("SOS / Distress.", sosList.EnumerateArray().Single().GetProperty("alertMessage").GetString());
+            Assert.Equal(1, counts.GetProperty("alertCount").GetInt32());
+            Assert.Equal(1, counts.GetProperty("sosCount").GetInt32());
+            Assert.True(read.GetProperty("status").GetBoolean());
+            Assert.True(sosRead.GetProperty("status").GetBoolean());
+            Assert.Contains(boat.OwnerId, cleared.GetProperty("deletedusers").GetString());
+            Assert.True(deleted.GetProperty("status").GetBoolean());
+            Assert.Empty((await _host.Get($"api/Notification/GetNotificationsbyuserId?UserId={boat.OwnerId}&notificationType=3")).EnumerateArray());
+        }
+
+        [Fact]
+        public async Task Daily_subscription_check_reminds_owners_within_five_days_only()
+        {
+            var soon = await _host.RegisterBoat("+919833000021", "1", "soon-key");
+            var later = await _host.RegisterBoat("+919833000022", "1", "later-key");
+            var expired = await _host.RegisterBoat("+919833000023", "1", "expired-key");
+            foreach (var (boat, days) in new[] { (soon, 3), (later, 8), (expired, -2) })
+                await _host.Db.Subscriptiondata.UpdateOneAsync(s => s.BoatID == boat.BoatID,
+                    Builders<SubscriptionModel>.Update.Set(s => s.Validity, DateTime.Now.AddDays(days).ToString("dd-MM-yyyy")));
+
+            using var scope = _host.Factory.Services.CreateScope();
+            await ActivatorUtilities.CreateInstance<NotificationService>(scope.ServiceProvider).CheckSubscriptionsForAllUsers();
+
+            var reminded = _host.Pushes().Where(p => p.GetProperty("title").GetString() == "Subscription Expiring!").Select(p => p.GetProperty("token").GetString()).ToList();
+            Assert.Equal(new[] { "soon-key" }, reminded);
+            Assert.Equal("2", (await _host.Db.NotificationData.Find(n => n.BoatID == soon.BoatID).SingleAsync()).NotificationType);
+        }
+
+        [Fact]
+        public async Task Weather_sync_stores_each_positioned_boats_weather_with_daily_averages()
+        {
+            var north = await _host.RegisterBoat("+919833000031");
+            var south = await _host.RegisterBoat("+919833000032");
+            var unplaced = await _host.RegisterBoat("+919833000033");
+            await _host.Db.KeepAlivedata.InsertOneAsync(new KeepAliveData { BoatID = north.BoatID, MAC = north.DeviceID, GPS = "20.0$70.0$A", CurrentTimeStamp = "2026-01-01 10:00:00" });
+            await _host.Db.KeepAlivedata.InsertOneAsync(new KeepAliveData { BoatID = south.BoatID, MAC = south.DeviceID, GPS = "8.0$77.0$A", CurrentTimeStamp = "2026-01-01 10:00:00" });
+
+            using var scope = _host.Factory.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<IWeatherService>().SyncWeatherForAllBoatsAsync();
+
+            var northWeather = await _host.Db.BoatWeather.Find(w => w.BoatID == north.BoatID).SingleAsync();
+            var southWeather = await _host.Db.BoatWeather.Find(w => w.BoatID == south.BoatID).SingleAsync();
+            Assert.Null(await _host.Db.BoatWeather.Find(w => w.BoatID == unplaced.BoatID).FirstOrDefaultAsync());
+            Assert.Equal(73, northWeather.Weather.Hourly.Count);
+            var today = northWeather.Weather.Forecast[0];
+            var hours = northWeather.Weather.Hourly.Take(24).ToList();
+            Assert.Equal(Math.Round(hours.Average(h => h.Humidity), 2), today.Humidity);
+            Assert.Equal(hours.Max(h => h.WindSpeed), today.WindSpeedMax);
+            Assert.Equal((int)Math.Round(hours.Average(h => h.Pressure)), today.AirPressure);
+            Assert.NotEqual(northWeather.Weather.Hourly[0].AirTemperature, southWeather.Weather.Hourly[0].AirTemperature);
+        }
+
+        [Fact]
+        public async Task Host_serves_hello_the_dashboard_with_both_jobs_and_the_template_forecast()
+        {
+            var hello = await _host.Client.GetStringAsync("/");
+            var jobs = _host.Factory.Services.GetRequiredService<Hangfire.JobStorage>().GetConnection().GetRecurringJobs().Select(j => j.Id).ToList();
+            var forecast = await _host.Get("/WeatherForecast");
+
+            Assert.Equal("Hello World!", hello);
+            Assert.Contains("daily-subscription-check", jobs);
+            Assert.Contains("weather-sync-2hours", jobs);
+            Assert.Equal(5, forecast.GetArrayLength());
+        }
+    }
+}
