@@ -24,6 +24,7 @@ namespace BoatRepository.Service
         List<BoatWithOwnerDto> GetBoatdataByRegions(string regionID, string status);
         BoatWithOwner GetBoatlist(string BoatID);
         BoatStatusInfo GetBoatStatus(string boatId);
+        GPSEntry GetLatestActiveGPS(string boatId);
         List<SubscriptionDetails> GetSubscriptionDetails(string UserID);
         SubscriptionModel GetSubscriptionPlan(string BoatID);
         Task<SubscriptionModel> UpdateSubscriptiondetails(string subscriptionID, SubscriptionModel subscriptionModel);

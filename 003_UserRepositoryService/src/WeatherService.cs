@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using BoatRepository.Service;
 using DeviceRepository.Service;
 using Microsoft.Extensions.Configuration;
 using Models;
@@ -25,28 +26,22 @@ namespace UserRepository.Service
 
         private readonly HttpClient _httpClient;
         private readonly IConfiguration _configuration;
+        private readonly IBoatService _boatService;
         private readonly IMongoCollection<BoatModel> _boatModel;
         private readonly IMongoCollection<UserModels> _usersCollection;
         private readonly IMongoCollection<BoatWeather> _boatWeather;
-        private readonly IMongoCollection<KeepAliveData> _KeepAlivedata;
-        private readonly IMongoCollection<TableReceivedMessage> _SosNotification;
-        private readonly IMongoCollection<AlertEventData> _Alertdata;
-        private readonly IMongoCollection<EventData> _Eventdata;
         private readonly IMongoCollection<ForwardMessageData> _forwardMessages;
         private readonly IMongoCollection<OutgoingmessageData> _outgoingMessages;
         private readonly Log Log = new Log();
 
-        public WeatherService(HttpClient httpClient, MongoDbConnection mongoDbConnection, IConfiguration configuration)
+        public WeatherService(HttpClient httpClient, MongoDbConnection mongoDbConnection, IConfiguration configuration, IBoatService boatService)
         {
             _httpClient = httpClient;
             _configuration = configuration;
+            _boatService = boatService;
             _boatModel = mongoDbConnection.boatmodel;
             _usersCollection = mongoDbConnection._usersCollection;
             _boatWeather = mongoDbConnection.BoatWeather;
-            _KeepAlivedata = mongoDbConnection.KeepAlivedata;
-            _SosNotification = mongoDbConnection.sosNotification;
-            _Alertdata = mongoDbConnection.Alertdata;
-            _Eventdata = mongoDbConnection.Eventdata;
             _forwardMessages = mongoDbConnection.forwardMessageData;
             _outgoingMessages = mongoDbConnection.OutgoingMessages;
         }
@@ -158,13 +153,14 @@ namespace UserRepository.Service
 
         private async Task<BoatWeather> FetchWeatherAsync(BoatModel boat, CancellationToken cancellationToken)
         {
-            var location = GetBoatLocation(boat);
-            if (location.Latitude == null || location.Longitude == null)
+            var gps = _boatService.GetLatestActiveGPS(boat.BoatID);
+            if (!double.TryParse(gps?.Latitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude) ||
+                !double.TryParse(gps?.Longitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
                 return null;
 
             var start = DateTime.UtcNow.Date;
-            var url = $"{_configuration["Weather:BaseUrl"]}?lat={location.Latitude.Value.ToString(CultureInfo.InvariantCulture)}" +
-                      $"&lng={location.Longitude.Value.ToString(CultureInfo.InvariantCulture)}&params={Params}" +
+            var url = $"{_configuration["Weather:BaseUrl"]}?lat={latitude.ToString(CultureInfo.InvariantCulture)}" +
+                      $"&lng={longitude.ToString(CultureInfo.InvariantCulture)}&params={Params}" +
                       $"&start={new DateTimeOffset(start).ToUnixTimeSeconds()}&end={new DateTimeOffset(start.AddDays(3)).ToUnixTimeSeconds()}&source=sg";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.TryAddWithoutValidation("Authorization", _configuration["Weather:ApiKey"]);
@@ -181,8 +177,8 @@ namespace UserRepository.Service
                 Weather = new BoatWeatherPacket
                 {
                     BoatId = boat.BoatID,
-                    Latitude = location.Latitude.Value,
-                    Longitude = location.Longitude.Value,
+                    Latitude = latitude,
+                    Longitude = longitude,
                     WeatherDate = start.ToString("dd-MM-yyyy"),
                     Hourly = hours.Select(h => new HourlyWeather
                     {
@@ -216,45 +212,5 @@ namespace UserRepository.Service
             await _boatWeather.ReplaceOneAsync(w => w.BoatID == boat.BoatID, weather, new ReplaceOptions { IsUpsert = true }, cancellationToken);
             return weather;
         }
-
-        /// <summary>
-        /// The boat's latest active position, worked out as BoatService.GetLatestActiveGPS does:
-        /// the newest of its device's "$A" keep-alive and its active SOS, alert and event fixes.
-        /// </summary>
-        private BoatLocationInfo GetBoatLocation(BoatModel boat)
-        {
-            var fixes = new List<(DateTime Time, string Latitude, string Longitude)>();
-            var keepAlive = _KeepAlivedata.Find(k => k.BoatID == boat.BoatID && k.MAC == boat.DeviceID && k.GPS.Contains("$A"))
-                .SortByDescending(k => k.CurrentTimeStamp).FirstOrDefault();
-            if (keepAlive != null)
-            {
-                var parts = keepAlive.GPS.Split('$');
-                fixes.Add((ParseTime(keepAlive.CurrentTimeStamp), parts[0], parts[1]));
-            }
-            var sos = _SosNotification.Find(s => s.BoatID == boat.BoatID && s.locationstatus == "Active")
-                .SortByDescending(s => s.GeneratedDeviceTime).FirstOrDefault();
-            if (sos != null)
-                fixes.Add((ParseTime(sos.GeneratedDeviceTime), sos.Latitude, sos.Longitude));
-            var alert = _Alertdata.Find(a => a.BoatID == boat.BoatID && a.locationstatus == "Active")
-                .SortByDescending(a => a.CurrentTimeStamp).FirstOrDefault();
-            if (alert != null)
-                fixes.Add((ParseTime(alert.CurrentTimeStamp), alert.CurrentLatitude, alert.CurrentLongitude));
-            var evt = _Eventdata.Find(e => e.BoatID == boat.BoatID && e.locationstatus == "Active")
-                .SortByDescending(e => e.CurrentTimeStamp).FirstOrDefault();
-            if (evt != null)
-                fixes.Add((ParseTime(evt.CurrentTimeStamp), evt.CurrentLatitude, evt.CurrentLongitude));
-
-            var latest = fixes.OrderByDescending(f => f.Time).FirstOrDefault();
-            return new BoatLocationInfo
-            {
-                BoatID = boat.BoatID,
-                BoatName = boat.BoatName,
-                DeviceSerialNo = boat.DeviceSerialNo,
-                Latitude = double.TryParse(latest.Latitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var lat) ? lat : (double?)null,
-                Longitude = double.TryParse(latest.Longitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var lon) ? lon : (double?)null
-            };
-        }
-
-        private static DateTime ParseTime(string value) => DateTime.TryParse(value, out var time) ? time : DateTime.MinValue;
     }
 }
