@@ -79,11 +79,7 @@ namespace UserRepository.Service
 
         public async Task<List<WeatherBoat>> GetallWeatherBoatlistByUserID(string UserID)
         {
-            var user = await _usersCollection.Find(u => u.UserId == UserID && u.IsActive == true).FirstOrDefaultAsync();
-            if (user == null)
-                return new List<WeatherBoat>();
-            var boatIds = (user.BoatID ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(b => b.Trim()).ToList();
-            var boats = await _boatModel.Find(b => b.IsActive == true && (user.RoleId == "2" || boatIds.Contains(b.BoatID))).ToListAsync();
+            var boats = await _boatService.GetallBoatByUserID(UserID);
             var ids = boats.Select(b => b.BoatID).ToList();
             var weather = await _boatWeather.Find(w => ids.Contains(w.BoatID)).ToListAsync();
             return weather.Select(w => new WeatherBoat
