@@ -141,11 +141,17 @@ namespace BoatRepository.Service
                 // ✅ Map boats with owner
                 var results = boats.Select(boat =>
                 {
+                    var gps = GetLatestActiveGPS(boat.BoatID);
                     return new BoatWithOwnerDto
                     {
                         BoatID = boat.BoatID,
                         BoatName = boat.BoatName,
                         BoatImage = boat.BoatImage,
+                        Region = ports.FirstOrDefault(p => p.PortId == boat.Region)?.PortName,
+                        Latitude = gps?.Latitude?.ToString() ?? "0.0",
+                        Longitude = gps?.Longitude?.ToString() ?? "0.0",
+                        GpsTime = gps?.ReceivedTime.ToString("yyyy-MM-dd HH:mm:ss"),
+                        liveStatus = GetBoatStatus(boat.BoatID)?.liveStatus
                     };
                 }).ToList();
 

@@ -414,8 +414,8 @@ namespace BoatRepository.Service
                     roleIdList.RemoveAll(r => r == "5");
                 }
 
-                // An empty role list is stored as null, matching the BoatID handling.
-                string updatedRoleIds = roleIdList.Count > 0 ? string.Join(",", roleIdList) : null;
+                // An empty role list is stored as an empty string, which every reader can split.
+                string updatedRoleIds = string.Join(",", roleIdList);
 
                 // Step 6: Remove BoatConfiguration
                 var updatedConfigurations = user.BoatConfigurations?

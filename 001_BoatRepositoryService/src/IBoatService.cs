@@ -17,6 +17,7 @@ namespace BoatRepository.Service
         List<BoatWithOwnerDto> GetBoatByUserId(string UserID);
         List<BoatWithOwnerDto> GetBoatByUser(string UserID);
         Task<List<BoatWithOwnerDto>> GetallBoatByUserID(string UserID);
+        Task<List<BoatWithOwnerDto>> _GetallBoatByUserID(string UserID);
         Task<List<BoatWithOwnerDto>> GetAllBoatByUserID(string UserID);
         List<BoatWithOwnerDto> GetBoatdataByUserID(string UserID);
         Task<List<BoatWithOwnerDto>> GetallBoatlistByUserID(string UserID);

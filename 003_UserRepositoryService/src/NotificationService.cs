@@ -853,7 +853,7 @@ namespace UserRepository.Service
                     SystemTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     locationstatus = Locationstatus,
                     BoatStatus = BoatStatus,
-                    GeneratedDeviceTime = GeneratedUtcTime,
+                    GeneratedDeviceTime = DateTime.TryParseExact(GeneratedUtcTime, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var deviceTime) ? deviceTime.ToString("yyyy-MM-dd HH:mm:ss") : GeneratedUtcTime,
                     TimeZone = GetTimeZone(timeZone),
                     WeatherRequestedDate = WeatherRequest
                 };

@@ -396,7 +396,7 @@ namespace UserRepository.Service
                 string subject = "OTP Verification";
                 string body = EmailBody;
 
-                var smtp = new SmtpClient
+                using var smtp = new SmtpClient
                 {
                     Host = emailconfig.DomainName,
                     Port = emailconfig.PortNumber,

@@ -411,7 +411,7 @@ namespace BoatManagement.Controllers
                     Log.writelog("DeleteUser - Invalid boatId format: " + UserID);
                     return BadRequest("Invalid UserID. Only alphanumeric characters (1-9) are allowed.");
                 }
-                var boattrue = await _boatService.GetallBoatByUserID(UserID);
+                var boattrue = await _boatService._GetallBoatByUserID(UserID);
                 if (boattrue == null)
                 {
                     Log.writelog("Boat data not Found");

@@ -166,12 +166,14 @@ namespace BackEnd.Tests
 
             var answer = await _host.Post($"api/Boat/DeleteBoatFromUser?boatId={boat.BoatID}&userId={crew.UserId}");
             var again = await _host.Client.PostAsync($"api/Boat/DeleteBoatFromUser?boatId={boat.BoatID}&userId=99999", null);
+            var shown = await _host.Get("api/Boat/GetBoatById?BoatID=" + boat.BoatID);
 
             Assert.Equal("Boat removed successfully", answer.GetString());
             var updated = await _host.Db._usersCollection.Find(u => u.UserId == crew.UserId).FirstAsync();
             Assert.Null(updated.BoatID);
-            Assert.Null(updated.RoleId);
+            Assert.Equal("", updated.RoleId);
             Assert.Equal(HttpStatusCode.NotFound, again.StatusCode);
+            Assert.Equal("+919800000081", shown.GetProperty("owner").GetProperty("contact").GetString());
         }
 
         [Fact]
@@ -193,6 +195,7 @@ namespace BackEnd.Tests
             var crew = await _host.Db._usersCollection.Find(u => u.Contact == "+919800000102").FirstAsync();
             var admin = await _host.AddUser("2");
             var stranger = await _host.AddUser("5");
+            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "11.5$79.8$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
 
             var crewBoats = await _host.Get("api/Boat/GetBoatByUserId?UserID=" + crew.UserId);
             var ownerBoats = await _host.Get("api/Boat/GetBoatByUserId?UserID=" + boat.OwnerId);
@@ -207,7 +210,9 @@ namespace BackEnd.Tests
             Assert.Contains(adminBoats.EnumerateArray(), b => b.GetProperty("boatID").GetString() == boat.BoatID);
             Assert.Empty(strangerBoats.EnumerateArray());
             Assert.Contains(allByUser.EnumerateArray(), b => b.GetProperty("boatID").GetString() == boat.BoatID);
-            Assert.Equal(boat.BoatID, data.EnumerateArray().Single().GetProperty("boatID").GetString());
+            var shown = data.EnumerateArray().Single();
+            Assert.Equal((boat.BoatID, "Chennai", "11.5", "Online"), (shown.GetProperty("boatID").GetString(), shown.GetProperty("region").GetString(),
+                shown.GetProperty("latitude").GetString(), shown.GetProperty("liveStatus").GetString()));
             Assert.Equal("Boat data not Found under this owner ", list.GetString());
         }
 
@@ -251,11 +256,17 @@ namespace BackEnd.Tests
             var result = await _host.Post("api/Boat/UpdateSubscriptiondetails?SubscriptionID=" + plan.GetProperty("subscriptionID").GetString(),
                 new { BoatID = boat.BoatID, TransactionID = "T1", TransactionStatus = "Success", TransactionDate = DateTime.Now.ToString("yyyy-MM-dd"), PaymentStatus = "Paid" });
             var details = await _host.Get("api/Boat/GetSubscriptionDetails?UserID=" + boat.OwnerId);
+            var expired = await _host.RegisterBoat("+919800000132");
+            await _host.Db.Subscriptiondata.UpdateOneAsync(s => s.BoatID == expired.BoatID, Builders<SubscriptionModel>.Update.Set(s => s.Validity, "10-03-2025"));
+            var expiredBoats = await _host.Get("api/Boat/GetallBoatByUserID?UserID=" + expired.OwnerId);
+            var expiredDetails = await _host.Get("api/Boat/GetSubscriptionDetails?UserID=" + expired.OwnerId);
 
             Assert.True(result.GetProperty("success").GetBoolean());
             var expected = DateTime.ParseExact(validity, "dd-MM-yyyy", null).AddYears(1).ToString("dd-MM-yyyy");
             Assert.Equal(expected, details.EnumerateArray().Single().GetProperty("validity").GetString());
             Assert.Equal("Owner", details.EnumerateArray().Single().GetProperty("rolename").GetString());
+            Assert.Equal("Inactive", expiredBoats.EnumerateArray().Single().GetProperty("subscriptionStatus").GetString());
+            Assert.Equal("Inactive", expiredDetails.EnumerateArray().Single().GetProperty("subscriptionStatus").GetString());
         }
 
         [Fact]

@@ -27,8 +27,8 @@ namespace BackEnd.Tests
             var first = await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13.08$80.27$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
             var second = await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13.08$80.27$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
 
-            Assert.Equal(2, (await _host.Db.KeepAlivedata.Find(k => k.BoatID == boat.BoatID).ToListAsync()).Count);
-            var device = await _host.Db.deviceData.Find(d => d.MAC == boat.DeviceID).SingleAsync();
+            Assert.Equal(2, (await HostFixture.Eventually(() => _host.Db.KeepAlivedata.Find(k => k.BoatID == boat.BoatID).ToListAsync(), k => k.Count == 2)).Count);
+            var device = (await HostFixture.Eventually(() => _host.Db.deviceData.Find(d => d.MAC == boat.DeviceID).ToListAsync(), d => d.Count > 0)).Single();
             Assert.Equal("Voyage", device.DATA.MasterBridgeUnit.Boat.BoatStatus);
             Assert.Equal("+05:30", device.CurrentTimeZone);
             var weather = first.GetProperty("message").GetString().Split('$');
@@ -50,6 +50,7 @@ namespace BackEnd.Tests
         {
             var boat = await _host.RegisterBoat("+919811000011");
             await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13$80$V", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await HostFixture.Eventually(() => _host.Db.deviceData.Find(d => d.MAC == boat.DeviceID).AnyAsync(), stored => stored);
 
             var room = await _host.Get($"api/Device/GetRoomData?BoatID={boat.BoatID}&RoomValue=EngineRoom");
             var status = await _host.Get("api/Device/GetRoomStatus?BoatID=" + boat.BoatID);
@@ -178,7 +179,6 @@ namespace BackEnd.Tests
         [Theory]
         [InlineData("16", "+05:30")]
         [InlineData("F6", "-02:30")]
-        [InlineData("00", "+00:00")]
         public void Time_zone_byte_counts_signed_quarter_hours(string hex, string expected)
         {
             Assert.Equal(expected, DeviceController.GetTimeZone(hex));

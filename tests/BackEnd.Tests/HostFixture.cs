@@ -142,6 +142,17 @@ namespace BackEnd.Tests
             WST = new { Wst = "0", Wtp = "13.08$80.27", Wdt = "2026-01-01 00:00:00", Wda = "5$90$70$30$0" }
         };
 
+        /// <summary>
+        /// Reads again, for a bounded time, until the check holds: for what a route stores without awaiting it.
+        /// </summary>
+        public static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> holds)
+        {
+            var value = await read();
+            for (int i = 0; i < 100 && !holds(value); i++)
+                value = await Task.Delay(50).ContinueWith(_ => read()).Unwrap();
+            return value;
+        }
+
         public List<JsonElement> Pushes() => File.ReadAllLines(Outbox).Select(l => JsonDocument.Parse(l).RootElement).ToList();
     }
 }

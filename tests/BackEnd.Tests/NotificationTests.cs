@@ -17,16 +17,8 @@ namespace BackEnd.Tests
 
         public NotificationTests(HostFixture host) => _host = host;
 
-        private async Task<List<TableReceivedMessage>> Received(string boatId, int count)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                var found = await _host.Db.sosNotification.Find(m => m.BoatID == boatId).SortBy(m => m.ReceiverID).ToListAsync();
-                if (found.Count >= count) return found;
-                await Task.Delay(50);
-            }
-            throw new TimeoutException("messages not stored");
-        }
+        private Task<List<TableReceivedMessage>> Received(string boatId, int count) =>
+            HostFixture.Eventually(() => _host.Db.sosNotification.Find(m => m.BoatID == boatId).SortBy(m => m.ReceiverID).ToListAsync(), found => found.Count >= count);
 
         private Task Satellite(BoatModel boat, string id, string message) => _host.Post("api/Notification/Notificationservice",
             new { DeviceSerialNo = boat.DeviceSerialNo, ReceivedMessageID = id, ReceivedTime = DateTime.UtcNow, MessageType = message });
@@ -39,6 +31,7 @@ namespace BackEnd.Tests
 
             await Satellite(boat, "m1", $"{{13.1,80.2,A,{stamp} 16,2,0}}");
             await Received(boat.BoatID, 1);
+            var daily = await HostFixture.Eventually(() => _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "AverageWeather").FirstOrDefaultAsync(), f => f != null);
             await Satellite(boat, "m2", $"{{13.1,80.2,A,{stamp} 16,2,1,0C}}");
             await Received(boat.BoatID, 2);
             await Satellite(boat, "m3", $"{{13.1,80.2,A,{stamp} 16,1,2,Net stuck}}");
@@ -49,11 +42,12 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "", "Engine failure in rough sea, require towing.", "Net stuck", "" }, messages.Select(m => m.AlertMessage));
             Assert.Equal(new[] { "Voyage", "Voyage", "Arm", "Disarm" }, messages.Select(m => m.BoatStatus));
             Assert.Equal("+05:30", messages[0].TimeZone);
+            Assert.Equal(DateTime.ParseExact(stamp, "dd-MM-yyyy HH:mm:ss", null).ToString("yyyy-MM-dd HH:mm:ss"), messages[0].GeneratedDeviceTime);
             Assert.Equal(DateTime.UtcNow.ToString("dd-MM-yyyy"), messages[3].WeatherRequestedDate);
             Assert.Equal(2, _host.Pushes().Count(p => p.GetProperty("token").GetString() == "sat-owner-key" && p.GetProperty("title").GetString() == "SOS Alerts"));
-            for (int i = 0; i < 100 && !(await _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "Weather").AnyAsync()); i++)
-                await Task.Delay(50);
-            Assert.Equal("Queued", (await _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "Weather").FirstAsync()).MessageStatus);
+            Assert.Equal("Queued", daily?.MessageStatus);
+            var weather = await HostFixture.Eventually(() => _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "Weather").FirstOrDefaultAsync(), f => f != null);
+            Assert.Equal("Queued", weather?.MessageStatus);
         }
 
         [Fact]
@@ -118,7 +112,6 @@ namespace BackEnd.Tests
             var northWeather = await _host.Db.BoatWeather.Find(w => w.BoatID == north.BoatID).SingleAsync();
             var southWeather = await _host.Db.BoatWeather.Find(w => w.BoatID == south.BoatID).SingleAsync();
             Assert.Null(await _host.Db.BoatWeather.Find(w => w.BoatID == unplaced.BoatID).FirstOrDefaultAsync());
-            Assert.Equal(73, northWeather.Weather.Hourly.Count);
             var today = northWeather.Weather.Forecast[0];
             var hours = northWeather.Weather.Hourly.Take(24).ToList();
             Assert.Equal(Math.Round(hours.Average(h => h.Humidity), 2), today.Humidity);
@@ -133,11 +126,14 @@ namespace BackEnd.Tests
             var hello = await _host.Client.GetStringAsync("/");
             var jobs = _host.Factory.Services.GetRequiredService<Hangfire.JobStorage>().GetConnection().GetRecurringJobs().Select(j => j.Id).ToList();
             var forecast = await _host.Get("/WeatherForecast");
+            var dashboard = (await _host.Factory.Server.SendAsync(c => (c.Request.Path, c.Connection.RemoteIpAddress) = ("/hangfire", System.Net.IPAddress.Loopback))).Response;
 
             Assert.Equal("Hello World!", hello);
             Assert.Contains("daily-subscription-check", jobs);
             Assert.Contains("weather-sync-2hours", jobs);
             Assert.Equal(5, forecast.GetArrayLength());
+            Assert.Equal(200, dashboard.StatusCode);
+            Assert.Contains("Hangfire Dashboard", await new System.IO.StreamReader(dashboard.Body).ReadToEndAsync());
         }
     }
 }

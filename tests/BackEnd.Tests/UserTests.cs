@@ -45,8 +45,7 @@ namespace BackEnd.Tests
             var login = await _host.Post("api/UserManagement/Login", new { Mobileno = "919822000011", Password = "pw", MobileKey = "phone-1", OtpStatus = true });
             var wrong = await _host.Post("api/UserManagement/Login", new { Mobileno = "919822000011", Password = "bad" });
             var auto = await _host.Post("api/UserManagement/Autologin", new { Mobileno = "919822000011", MobileKey = "phone-2" });
-            await Task.Delay(200);
-            var keyAfterAuto = (await User("+919822000011")).MobileKey;
+            var keyAfterAuto = (await HostFixture.Eventually(() => User("+919822000011"), u => u.MobileKey == "phone-2")).MobileKey;
             await _host.Post("api/UserManagement/LogoutUser?UserId=" + boat.OwnerId);
 
             var otp = login.GetProperty("message").GetProperty("otp").GetString();
@@ -80,11 +79,13 @@ namespace BackEnd.Tests
             await _host.Post("api/UserManagement/InsertUser", new { Username = "Head", Contact = "+919822000031", RoleId = "1" });
 
             var mailed = await _host.Post("api/UserManagement/EmailandPhoneVerification", new { EmailId = "crew@example.com", Username = "Crew" });
+            var mailedAgain = await _host.Post("api/UserManagement/EmailandPhoneVerification", new { EmailId = "mate@example.com", Username = "Mate" });
             var texted = await _host.Post("api/UserManagement/EmailandPhoneVerification", new { Phone = "+919822000032", Username = "Crew" });
             var taken = await _host.Post("api/UserManagement/PhoneVerification?mobileno=919822000031");
             var admin = await _host.Post("api/UserManagement/UpdateDetailsOTP");
 
             Assert.Contains(_host.Mails, m => m.ToAddresses.Any(a => a.Address == "crew@example.com") && m.MessageParts[0].BodyData.Contains(mailed.GetString()));
+            Assert.Contains(_host.Mails, m => m.ToAddresses.Any(a => a.Address == "mate@example.com") && m.MessageParts[0].BodyData.Contains(mailedAgain.GetString()));
             Assert.Contains(_host.Http.SentSms, s => s.Number == "9822000032" && s.Message.Contains(texted.GetString()));
             Assert.Contains("already exists", taken.GetString());
             Assert.Contains(_host.Http.SentSms, s => s.Number == "9822000031" && s.Message.Contains(admin.GetProperty("otp").GetString()));
@@ -168,9 +169,7 @@ namespace BackEnd.Tests
         public async Task Owners_are_inserted_edited_read_and_deleted()
         {
             await _host.Post("api/OwnerManagement/InsertOwner", new { Username = "Selvi", Contact = "+919822000081", EmailId = "selvi@example.com", RoleId = "4" });
-            var owner = await User("+919822000081");
-            for (int i = 0; owner == null && i < 50; i++)
-                owner = await Task.Delay(100).ContinueWith(_ => User("+919822000081")).Unwrap();
+            var owner = await HostFixture.Eventually(() => User("+919822000081"), u => u != null);
             await _host.Post($"api/OwnerManagement/EditOwner?OwnerId={owner.UserId}&UpdatedUserId=1", new { Username = "Selvi R", Contact = "+919822000081", RoleId = "4" });
             var read = await _host.Get("api/OwnerManagement/GetOwnerById?OwnerId=" + owner.UserId);
             var all = await _host.Get("api/OwnerManagement/GetAllOwners");
