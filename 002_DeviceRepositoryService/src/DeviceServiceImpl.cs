@@ -115,8 +115,6 @@ namespace DeviceRepository.Service
             {
                 ForwardMessageIdentifier = identifier,
                 DeviceSerialNo = boat.DeviceSerialNo,
-                BoatID = boat.BoatID,
-                MessageType = messageType,
                 CustomMessage = customMessage,
                 MessageStatus = "Queued",
                 SendTime = now

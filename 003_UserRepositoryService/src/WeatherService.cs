@@ -10,7 +10,6 @@ using BoatRepository.Service;
 using DeviceRepository.Service;
 using Microsoft.Extensions.Configuration;
 using Models;
-using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDBContext;
 
@@ -22,7 +21,7 @@ namespace UserRepository.Service
     /// </summary>
     public class WeatherService : IWeatherService
     {
-        private const string Params = "airTemperature,pressure,humidity,windSpeed,windDirection,cloudCover,precipitation,waveHeight,visibility,waterTemperature";
+        private const string Params = "airTemperature,pressure,humidity,windSpeed,windDirection,cloudCover,precipitation,waveHeight,waterTemperature";
 
         private readonly HttpClient _httpClient;
         private readonly IConfiguration _configuration;
@@ -164,10 +163,8 @@ namespace UserRepository.Service
             response.EnsureSuccessStatusCode();
             var hours = (await response.Content.ReadFromJsonAsync<StormGlassResponse>(cancellationToken))?.Hours ?? new List<StormGlassHour>();
 
-            var existing = await GetWeatherDatabyBoatID(boat.BoatID);
             var weather = new BoatWeather
             {
-                Id = existing?.Id ?? ObjectId.GenerateNewId().ToString(),
                 BoatID = boat.BoatID,
                 UpdatedOn = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
                 Weather = new BoatWeatherPacket
@@ -186,9 +183,7 @@ namespace UserRepository.Service
                         WindDirection = h.WindDirection?.Value ?? 0,
                         CloudCover = h.CloudCover?.Value ?? 0,
                         Precipitation = h.Precipitation?.Value ?? 0,
-                        WaveHeight = h.WaveHeight?.Value ?? 0,
-                        Visibility = h.Visibility?.Value ?? 0,
-                        WaterTemperature = h.WaterTemperature?.Value ?? 0
+                        WaveHeight = h.WaveHeight?.Value ?? 0
                     }).ToList(),
                     Forecast = hours.GroupBy(h => h.Time.ToUniversalTime().Date).Select(day => new ForecastAverage
                     {
@@ -205,7 +200,9 @@ namespace UserRepository.Service
                     }).ToList()
                 }
             };
-            await _boatWeather.ReplaceOneAsync(w => w.BoatID == boat.BoatID, weather, new ReplaceOptions { IsUpsert = true }, cancellationToken);
+            // Fields are set rather than the document replaced, so the stored _id stays (one is made on the first upsert).
+            await _boatWeather.UpdateOneAsync(w => w.BoatID == boat.BoatID, Builders<BoatWeather>.Update.Set(w => w.UpdatedOn, weather.UpdatedOn).Set(w => w.Weather, weather.Weather),
+                new UpdateOptions { IsUpsert = true }, cancellationToken);
             return weather;
         }
     }

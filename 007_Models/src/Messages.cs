@@ -130,8 +130,6 @@ namespace Models
         public string ForwardMessageIdentifier { get; set; }
         public string ForwardMessageID { get; set; }
         public string DeviceSerialNo { get; set; }
-        public string BoatID { get; set; }
-        public string MessageType { get; set; }
         public string CustomMessage { get; set; }
         public string MessageStatus { get; set; }
         public DateTime? SendTime { get; set; }
@@ -181,8 +179,6 @@ namespace Models
         public double CloudCover { get; set; }
         public double Precipitation { get; set; }
         public double WaveHeight { get; set; }
-        public double Visibility { get; set; }
-        public double WaterTemperature { get; set; }
     }
 
     public class LoginCrypt

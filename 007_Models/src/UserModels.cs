@@ -26,7 +26,9 @@ namespace Models
         public string RoleId { get; set; }
         public string Role { get; set; }
         public string BoatID { get; set; }
+        [BsonIgnoreIfNull]
         public List<string> OwnerID { get; set; }
+        [BsonIgnoreIfNull]
         public List<string> GroupIds { get; set; }
         public List<UserBoatConfig> BoatConfigurations { get; set; }
         public string Configuration { get; set; }

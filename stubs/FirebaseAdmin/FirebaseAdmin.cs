@@ -21,13 +21,11 @@ namespace FirebaseAdmin
     {
         public static FirebaseApp DefaultInstance { get; private set; }
 
-        public AppOptions Options { get; private set; }
-
         public static FirebaseApp Create(AppOptions options)
         {
             if (DefaultInstance != null)
                 throw new ArgumentException("The default FirebaseApp already exists.");
-            DefaultInstance = new FirebaseApp { Options = options };
+            DefaultInstance = new FirebaseApp();
             return DefaultInstance;
         }
     }
@@ -35,7 +33,7 @@ namespace FirebaseAdmin
 
 namespace FirebaseAdmin.Messaging
 {
-    public enum Priority { Normal, High }
+    public enum Priority { High }
 
     public sealed class Notification
     {
@@ -79,7 +77,6 @@ namespace FirebaseAdmin.Messaging
 
     public sealed class SendResponse
     {
-        public string MessageId { get; internal set; }
         public Exception Exception { get; internal set; }
         public bool IsSuccess => Exception == null;
     }
@@ -123,7 +120,11 @@ namespace FirebaseAdmin.Messaging
             var responses = new List<SendResponse>();
             foreach (var message in messages)
             {
-                try { responses.Add(new SendResponse { MessageId = await SendAsync(message, cancellationToken) }); }
+                try
+                {
+                    await SendAsync(message, cancellationToken);
+                    responses.Add(new SendResponse());
+                }
                 catch (Exception ex) { responses.Add(new SendResponse { Exception = ex }); }
             }
             return new BatchResponse { Responses = responses };

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace StandIns
@@ -45,7 +46,7 @@ namespace StandIns
                         hour[name] = new Dictionary<string, double> { ["sg"] = Math.Round(Compute(name, lat, lng, t), 2) };
                     hours.Add(hour);
                 }
-                return Results.Json(new { hours, meta = new { lat, lng, start, end, @params = names } });
+                return Results.Json(new { hours });
             });
         }
 
@@ -66,12 +67,13 @@ namespace StandIns
                 case "cloudCover": return 50 + 45 * Math.Sin(lat * 0.3 - h / 5);
                 case "precipitation": return Math.Max(0, 2 * Math.Sin(lng * 0.5 + h / 4));
                 case "waveHeight": return 0.8 + 0.5 * (1 + wave);
-                case "visibility": return 20 - 8 * (1 + Math.Sin(lat * 0.3 - h / 5)) / 2;
                 default: return 0;
             }
         }
 
         public Task StartAsync() => _app.StartAsync();
+
+        public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
         public async ValueTask DisposeAsync() => await _app.DisposeAsync();
     }

@@ -1,8 +1,9 @@
 // Stand-in for a MongoDB server (none can be had on these machines): a small wire-protocol server
 // that keeps its databases in memory and does the real work for the commands the back end's
-// MongoDB.Driver calls send (hello, find/getMore/killCursors, insert, update, delete) with the
-// query, update and projection operators they use. Each database starts with the seed file's
-// reference data.
+// MongoDB.Driver calls send (hello, find/getMore/killCursors, insert, update) with the query,
+// update and projection operators they use, refusing as the server does a changed or repeated
+// `_id` and an array operator on a field that holds no array. Each database starts with the seed
+// file's reference data.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -173,8 +174,6 @@ namespace StandIns
                         case "ping":
                         case "endsessions":
                             return new BsonDocument("ok", 1.0);
-                        case "buildinfo":
-                            return new BsonDocument { { "version", "7.0.0" }, { "versionArray", new BsonArray { 7, 0, 0, 0 } }, { "ok", 1.0 } };
                         case "find":
                             return Find(db, command);
                         case "getmore":
@@ -186,8 +185,6 @@ namespace StandIns
                             return Insert(db, command);
                         case "update":
                             return Update(db, command);
-                        case "delete":
-                            return Delete(db, command);
                         default:
                             throw new NotSupportedException("command " + name + " is not supported by the stand-in");
                     }
@@ -228,7 +225,6 @@ namespace StandIns
             IEnumerable<BsonDocument> docs = Collection(db, collection).Where(d => Matches(d, filter)).ToList();
             if (command.TryGetValue("sort", out var sort))
                 docs = docs.OrderBy(d => d, Comparer<BsonDocument>.Create((a, b) => CompareBySort(a, b, sort.AsBsonDocument)));
-            if (command.TryGetValue("skip", out var skip)) docs = docs.Skip(skip.ToInt32());
             if (command.TryGetValue("limit", out var limit) && limit.ToInt32() != 0) docs = docs.Take(Math.Abs(limit.ToInt32()));
             var projection = command.GetValue("projection", null)?.AsBsonDocument;
             var results = new Queue<BsonDocument>(docs.Select(d => Project(d, projection)));
@@ -260,26 +256,48 @@ namespace StandIns
             return new BsonDocument { { "cursor", new BsonDocument { { batchName, batch }, { "id", id }, { "ns", ns } } }, { "ok", 1.0 } };
         }
 
+        /// <summary>
+        /// A write the server refuses: answered in the reply's writeErrors, and the batch stops there.
+        /// </summary>
+        private sealed class WriteError : Exception
+        {
+            public WriteError(int code, string message) : base(message) => Code = code;
+            public int Code { get; }
+        }
+
+        private static BsonDocument Reply(int n, int index, WriteError error)
+        {
+            var reply = new BsonDocument { { "n", n }, { "ok", 1.0 } };
+            if (error != null)
+                reply["writeErrors"] = new BsonArray { new BsonDocument { { "index", index }, { "code", error.Code }, { "errmsg", error.Message } } };
+            return reply;
+        }
+
+        private static void AddUnique(List<BsonDocument> docs, BsonDocument doc)
+        {
+            AddId(doc);
+            if (docs.Any(d => d["_id"].Equals(doc["_id"])))
+                throw new WriteError(11000, "E11000 duplicate key error index: _id_ dup key: { _id: " + doc["_id"].ToJson() + " }");
+            docs.Add(doc);
+        }
+
         private BsonDocument Insert(string db, BsonDocument command)
         {
             var docs = Collection(db, command["insert"].AsString);
-            var inserted = command["documents"].AsBsonArray.Select(d => AddId(d.AsBsonDocument.DeepClone().AsBsonDocument)).ToList();
-            docs.AddRange(inserted);
-            return new BsonDocument { { "n", inserted.Count }, { "ok", 1.0 } };
-        }
-
-        private BsonDocument Delete(string db, BsonDocument command)
-        {
-            var docs = Collection(db, command["delete"].AsString);
             int n = 0;
-            foreach (var delete in command["deletes"].AsBsonArray.Select(d => d.AsBsonDocument))
+            try
             {
-                var matched = docs.Where(d => Matches(d, delete["q"].AsBsonDocument)).ToList();
-                if (delete.GetValue("limit", 0).ToInt32() == 1) matched = matched.Take(1).ToList();
-                foreach (var doc in matched) docs.Remove(doc);
-                n += matched.Count;
+                foreach (var doc in command["documents"].AsBsonArray)
+                {
+                    AddUnique(docs, doc.AsBsonDocument.DeepClone().AsBsonDocument);
+                    n++;
+                }
             }
-            return new BsonDocument { { "n", n }, { "ok", 1.0 } };
+            catch (WriteError e)
+            {
+                return Reply(n, n, e);
+            }
+            return Reply(n, n, null);
         }
 
         private BsonDocument Update(string db, BsonDocument command)
@@ -287,36 +305,45 @@ namespace StandIns
             var docs = Collection(db, command["update"].AsString);
             int n = 0, modified = 0, index = 0;
             var upserted = new BsonArray();
+            WriteError error = null;
             foreach (var update in command["updates"].AsBsonArray.Select(u => u.AsBsonDocument))
             {
                 var query = update["q"].AsBsonDocument;
                 var change = update["u"].AsBsonDocument;
                 var matched = docs.Where(d => Matches(d, query)).ToList();
                 if (!update.GetValue("multi", false).ToBoolean()) matched = matched.Take(1).ToList();
-                foreach (var doc in matched)
+                try
                 {
-                    var before = doc.DeepClone();
-                    ApplyUpdate(doc, change, false);
-                    n++;
-                    if (!before.Equals(doc)) modified++;
+                    foreach (var doc in matched)
+                    {
+                        var after = doc.DeepClone().AsBsonDocument;
+                        ApplyUpdate(after, change, false);
+                        n++;
+                        if (after.Equals(doc)) continue;
+                        docs[docs.FindIndex(d => ReferenceEquals(d, doc))] = after;
+                        modified++;
+                    }
+                    if (matched.Count == 0 && update.GetValue("upsert", false).ToBoolean())
+                    {
+                        var doc = new BsonDocument();
+                        foreach (var element in query)
+                            if (!element.Name.StartsWith("$") && !(element.Value is BsonDocument d && d.ElementCount > 0 && d.GetElement(0).Name.StartsWith("$")))
+                                SetPath(doc, element.Name, element.Value);
+                        ApplyUpdate(doc, change, true);
+                        AddUnique(docs, doc);
+                        upserted.Add(new BsonDocument { { "index", index }, { "_id", doc["_id"] } });
+                        n++;
+                    }
                 }
-                if (matched.Count == 0 && update.GetValue("upsert", false).ToBoolean())
+                catch (WriteError e)
                 {
-                    var doc = new BsonDocument();
-                    foreach (var element in query)
-                        if (!element.Name.StartsWith("$") && !(element.Value is BsonDocument d && d.ElementCount > 0 && d.GetElement(0).Name.StartsWith("$")))
-                            SetPath(doc, element.Name, element.Value);
-                    ApplyUpdate(doc, change, true);
-                    AddId(doc);
-                    docs.Add(doc);
-                    upserted.Add(new BsonDocument { { "index", index }, { "_id", doc["_id"] } });
-                    n++;
+                    error = e;
+                    break;
                 }
                 index++;
             }
-            var reply = new BsonDocument { { "n", n }, { "nModified", modified } };
+            var reply = Reply(n, index, error).Add("nModified", modified);
             if (upserted.Count > 0) reply["upserted"] = upserted;
-            reply["ok"] = 1.0;
             return reply;
         }
 
@@ -325,9 +352,11 @@ namespace StandIns
             if (change.ElementCount == 0 || !change.GetElement(0).Name.StartsWith("$"))
             {
                 var id = doc.GetValue("_id", null);
+                if (id != null && change.Contains("_id") && !change["_id"].Equals(id))
+                    throw new WriteError(66, "After applying the update, the (immutable) field '_id' was found to have been altered to _id: " + change["_id"].ToJson());
                 doc.Clear();
                 if (id != null) doc["_id"] = id;
-                foreach (var element in change) if (element.Name != "_id") doc[element.Name] = element.Value;
+                foreach (var element in change) doc[element.Name] = element.Value;
                 return;
             }
             foreach (var op in change)
@@ -342,21 +371,18 @@ namespace StandIns
                         case "$setOnInsert":
                             if (inserting) SetPath(doc, field.Name, field.Value);
                             break;
-                        case "$unset":
-                            RemovePath(doc, field.Name);
-                            break;
                         case "$addToSet":
-                            var array = ArrayAt(doc, field.Name);
+                            var array = ArrayAt(doc, field.Name, op.Name);
                             var values = field.Value is BsonDocument each && each.Contains("$each") ? each["$each"].AsBsonArray : new BsonArray { field.Value };
                             foreach (var value in values) if (!array.Contains(value)) array.Add(value);
                             break;
                         case "$pull":
-                            var pulled = ArrayAt(doc, field.Name);
+                            var pulled = ArrayAt(doc, field.Name, op.Name);
                             var condition = field.Value is BsonDocument c && c.ElementCount > 0 && c.GetElement(0).Name.StartsWith("$") ? c : new BsonDocument("$eq", field.Value);
                             foreach (var value in pulled.Where(v => MatchesOperators(new[] { v }, condition)).ToList()) pulled.Remove(value);
                             break;
                         case "$pullAll":
-                            var from = ArrayAt(doc, field.Name);
+                            var from = ArrayAt(doc, field.Name, op.Name);
                             foreach (var value in field.Value.AsBsonArray) while (from.Remove(value)) { }
                             break;
                         default:
@@ -366,12 +392,18 @@ namespace StandIns
             }
         }
 
-        private static BsonArray ArrayAt(BsonDocument doc, string path)
+        /// <summary>
+        /// The array an array operator works on: a missing field is created by $addToSet and left
+        /// alone by the others; any other value is refused.
+        /// </summary>
+        private static BsonArray ArrayAt(BsonDocument doc, string path, string op)
         {
             var value = GetPath(doc, path).FirstOrDefault();
             if (value is BsonArray array) return array;
+            if (value != null)
+                throw new WriteError(2, $"Cannot apply {op} to non-array field. Field named '{path}' has non-array type {value.BsonType.ToString().ToLowerInvariant()}");
             array = new BsonArray();
-            SetPath(doc, path, array);
+            if (op == "$addToSet") SetPath(doc, path, array);
             return array;
         }
 
@@ -416,7 +448,7 @@ namespace StandIns
             return current;
         }
 
-        public static bool Matches(BsonDocument doc, BsonDocument filter)
+        private static bool Matches(BsonDocument doc, BsonDocument filter)
         {
             foreach (var element in filter)
             {
@@ -427,9 +459,6 @@ namespace StandIns
                         break;
                     case "$or":
                         if (!element.Value.AsBsonArray.Any(f => Matches(doc, f.AsBsonDocument))) return false;
-                        break;
-                    case "$nor":
-                        if (element.Value.AsBsonArray.Any(f => Matches(doc, f.AsBsonDocument))) return false;
                         break;
                     default:
                         if (element.Name.StartsWith("$"))
@@ -457,22 +486,6 @@ namespace StandIns
                     case "$eq": ok = EqualsAny(list, candidates, op.Value); break;
                     case "$ne": ok = !EqualsAny(list, candidates, op.Value); break;
                     case "$in": ok = op.Value.AsBsonArray.Any(v => EqualsAny(list, candidates, v)); break;
-                    case "$nin": ok = !op.Value.AsBsonArray.Any(v => EqualsAny(list, candidates, v)); break;
-                    case "$exists": ok = (list.Count > 0) == op.Value.ToBoolean(); break;
-                    case "$gt": ok = candidates.Any(v => SameKind(v, op.Value) && Compare(v, op.Value) > 0); break;
-                    case "$gte": ok = candidates.Any(v => SameKind(v, op.Value) && Compare(v, op.Value) >= 0); break;
-                    case "$lt": ok = candidates.Any(v => SameKind(v, op.Value) && Compare(v, op.Value) < 0); break;
-                    case "$lte": ok = candidates.Any(v => SameKind(v, op.Value) && Compare(v, op.Value) <= 0); break;
-                    case "$not": ok = !MatchesOperators(list, op.Value is BsonDocument d ? d : new BsonDocument("$eq", op.Value)); break;
-                    case "$regex":
-                        var options = condition.GetValue("$options", "").AsString;
-                        ok = candidates.Any(v => v.IsString && RegexMatch(v.AsString, op.Value is BsonRegularExpression r ? r : new BsonRegularExpression(op.Value.AsString, options)));
-                        break;
-                    case "$options": ok = true; break;
-                    case "$size": ok = list.OfType<BsonArray>().Any(a => a.Count == op.Value.ToInt32()); break;
-                    case "$elemMatch":
-                        ok = list.OfType<BsonArray>().Any(a => a.Any(e => e is BsonDocument ed ? Matches(ed, op.Value.AsBsonDocument) : MatchesOperators(new[] { e }, op.Value.AsBsonDocument)));
-                        break;
                     default:
                         throw new NotSupportedException("query operator " + op.Name + " is not supported by the stand-in");
                 }
@@ -515,7 +528,7 @@ namespace StandIns
 
         private static bool SameKind(BsonValue a, BsonValue b) => TypeOrder(a) == TypeOrder(b);
 
-        public static int Compare(BsonValue a, BsonValue b)
+        private static int Compare(BsonValue a, BsonValue b)
         {
             int order = TypeOrder(a).CompareTo(TypeOrder(b));
             if (order != 0) return order;

@@ -3,7 +3,6 @@
 // (netDumbster) on 127.0.0.1:2525, printing each mail it receives.
 using System;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using netDumbster.smtp;
 
@@ -18,7 +17,7 @@ namespace StandIns
             await http.StartAsync();
             using var smtp = StartMail(2525);
             Console.WriteLine("Stand-ins ready: MongoDB 127.0.0.1:27017, SMS and weather http://127.0.0.1:5090, SMTP 127.0.0.1:2525");
-            await Task.Delay(Timeout.Infinite);
+            await http.WaitForShutdownAsync();
         }
 
         public static SimpleSmtpServer StartMail(int port)

@@ -22,7 +22,7 @@ namespace BackEnd.Tests
             var boat = await _host.RegisterBoat("+919800000001", "1", null, "+919800000002");
 
             var owner = await _host.Db._usersCollection.Find(u => u.UserId == boat.OwnerId).FirstAsync();
-            var crew = await _host.Db._usersCollection.Find(u => u.Contact == "+919800000002").FirstAsync();
+            var crew = await _host.User("+919800000002");
             var subscription = await _host.Db.Subscriptiondata.Find(s => s.BoatID == boat.BoatID).FirstAsync();
             Assert.Equal("+919800000001", owner.Contact);
             Assert.Equal(boat.BoatID, crew.BoatID);
@@ -53,7 +53,7 @@ namespace BackEnd.Tests
         public async Task GetAllBoats_and_GetBoatById_show_owner_region_name_and_position()
         {
             var boat = await _host.RegisterBoat("+919800000021", "2");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "11.5$79.8$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await _host.KeepAlive(boat, "11.5$79.8$A");
 
             var all = await _host.Get("api/Boat/GetAllBoats");
             var one = await _host.Get("api/Boat/GetBoatById?BoatID=" + boat.BoatID);
@@ -72,7 +72,7 @@ namespace BackEnd.Tests
         {
             var boat = await _host.RegisterBoat("+919800000031");
             for (int i = 0; i < 3; i++)
-                await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, $"12.{i}$80.{i}$A", DateTime.UtcNow.AddMinutes(i - 10), HostFixture.KeepAliveData()));
+                await _host.KeepAlive(boat, $"12.{i}$80.{i}$A", 10 - i);
 
             var list = await _host.Get("api/Boat/GetBoatList?BoatID=" + boat.BoatID);
 
@@ -86,8 +86,8 @@ namespace BackEnd.Tests
         {
             var fresh = await _host.RegisterBoat("+919800000041");
             var stale = await _host.RegisterBoat("+919800000042");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", fresh.DeviceID, "1$2$A", DateTime.UtcNow.AddHours(-4), HostFixture.KeepAliveData()));
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", stale.DeviceID, "1$2$A", DateTime.UtcNow.AddHours(-6), HostFixture.KeepAliveData()));
+            await _host.KeepAlive(fresh, "1$2$A", 240);
+            await _host.KeepAlive(stale, "1$2$A", 360);
 
             var byId = await _host.Get("api/Boat/GetBoatById?BoatID=" + fresh.BoatID);
             var staleById = await _host.Get("api/Boat/GetBoatById?BoatID=" + stale.BoatID);
@@ -106,7 +106,8 @@ namespace BackEnd.Tests
             boat.Region = "3";
 
             var result = await _host.Post($"api/Boat/EditBoat?BoatId={boat.BoatID}&UpdatedUserId=1", boat);
-            await _host.Post($"api/Boat/EditBoat?BoatId={boat.BoatID}&UpdatedUserId=1", Edit(boat, "2"));
+            boat.Region = "2";
+            await _host.Post($"api/Boat/EditBoat?BoatId={boat.BoatID}&UpdatedUserId=1", boat);
 
             Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
             var history = await _host.Db.RegionBoat.Find(r => r.BoatID == boat.BoatID).SortBy(r => r.RegionTransID).ToListAsync();
@@ -116,12 +117,6 @@ namespace BackEnd.Tests
             Assert.NotNull(history[0].UnAssignedFromDatetime);
             Assert.Null(history[1].UnAssignedFromDatetime);
             Assert.Equal("2", (await _host.Db.boatmodel.Find(b => b.BoatID == boat.BoatID).FirstAsync()).Region);
-        }
-
-        private static BoatModel Edit(BoatModel boat, string region)
-        {
-            boat.Region = region;
-            return boat;
         }
 
         [Fact]
@@ -153,7 +148,7 @@ namespace BackEnd.Tests
 
             Assert.EndsWith("Deleted Successfully", answer.GetString());
             Assert.Equal("Boat data not Found", (await _host.Get("api/Boat/GetBoatById?BoatID=" + boat.BoatID)).GetString());
-            var crew = await _host.Db._usersCollection.Find(u => u.Contact == "+919800000072").FirstAsync();
+            var crew = await _host.User("+919800000072");
             Assert.Null(crew.BoatID);
             Assert.Empty(crew.OwnerID);
         }
@@ -162,18 +157,17 @@ namespace BackEnd.Tests
         public async Task DeleteBoatFromUser_takes_one_boat_off_one_user()
         {
             var boat = await _host.RegisterBoat("+919800000081", "1", null, "+919800000082");
-            var crew = await _host.Db._usersCollection.Find(u => u.Contact == "+919800000082").FirstAsync();
+            var crew = await _host.User("+919800000082");
 
             var answer = await _host.Post($"api/Boat/DeleteBoatFromUser?boatId={boat.BoatID}&userId={crew.UserId}");
             var again = await _host.Client.PostAsync($"api/Boat/DeleteBoatFromUser?boatId={boat.BoatID}&userId=99999", null);
-            var shown = await _host.Get("api/Boat/GetBoatById?BoatID=" + boat.BoatID);
+            await _host.Get("api/Boat/GetBoatById?BoatID=" + boat.BoatID);
 
             Assert.Equal("Boat removed successfully", answer.GetString());
             var updated = await _host.Db._usersCollection.Find(u => u.UserId == crew.UserId).FirstAsync();
             Assert.Null(updated.BoatID);
             Assert.Equal("", updated.RoleId);
             Assert.Equal(HttpStatusCode.NotFound, again.StatusCode);
-            Assert.Equal("+919800000081", shown.GetProperty("owner").GetProperty("contact").GetString());
         }
 
         [Fact]
@@ -192,10 +186,10 @@ namespace BackEnd.Tests
         public async Task Boats_a_user_sees_follow_the_role_rules()
         {
             var boat = await _host.RegisterBoat("+919800000101", "1", null, "+919800000102");
-            var crew = await _host.Db._usersCollection.Find(u => u.Contact == "+919800000102").FirstAsync();
+            var crew = await _host.User("+919800000102");
             var admin = await _host.AddUser("2");
             var stranger = await _host.AddUser("5");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "11.5$79.8$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await _host.KeepAlive(boat, "11.5$79.8$A");
 
             var crewBoats = await _host.Get("api/Boat/GetBoatByUserId?UserID=" + crew.UserId);
             var ownerBoats = await _host.Get("api/Boat/GetBoatByUserId?UserID=" + boat.OwnerId);

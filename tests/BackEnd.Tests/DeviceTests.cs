@@ -17,15 +17,13 @@ namespace BackEnd.Tests
 
         public DeviceTests(HostFixture host) => _host = host;
 
-        private static object Msg(params (string Key, string Value)[] fields) => new { Msg = new[] { fields.ToDictionary(f => f.Key, f => f.Value) } };
-
         [Fact]
         public async Task KeepAlive_stores_the_packet_and_units_and_sends_the_days_weather_first()
         {
             var boat = await _host.RegisterBoat("+919811000001");
 
-            var first = await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13.08$80.27$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
-            var second = await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13.08$80.27$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            var first = await _host.KeepAlive(boat, "13.08$80.27$A");
+            var second = await _host.KeepAlive(boat, "13.08$80.27$A");
 
             Assert.Equal(2, (await HostFixture.Eventually(() => _host.Db.KeepAlivedata.Find(k => k.BoatID == boat.BoatID).ToListAsync(), k => k.Count == 2)).Count);
             var device = (await HostFixture.Eventually(() => _host.Db.deviceData.Find(d => d.MAC == boat.DeviceID).ToListAsync(), d => d.Count > 0)).Single();
@@ -49,7 +47,7 @@ namespace BackEnd.Tests
         public async Task Room_data_room_status_and_station_weather_come_from_the_last_keep_alive()
         {
             var boat = await _host.RegisterBoat("+919811000011");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13$80$V", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await _host.KeepAlive(boat, "13$80$V");
             await HostFixture.Eventually(() => _host.Db.deviceData.Find(d => d.MAC == boat.DeviceID).AnyAsync(), stored => stored);
 
             var room = await _host.Get($"api/Device/GetRoomData?BoatID={boat.BoatID}&RoomValue=EngineRoom");
@@ -69,8 +67,7 @@ namespace BackEnd.Tests
             var admin = await _host.AddUser("2", null, "admin-key");
             await _host.AddUser("5", boat.BoatID, "crew-key");
 
-            await _host.Post("api/Device/SOSData", HostFixture.Packet("002", boat.DeviceID, "13.1$80.3$A", DateTime.UtcNow,
-                Msg(("tps", "13.1$80.3"), ("tts", "2026-01-01 10:00:00"), ("sos", "1$06"))));
+            await _host.Message("SOSData", "002", boat, "13.1$80.3", ("sos", "1$06"));
 
             var stored = await _host.Db.sosNotification.Find(m => m.BoatID == boat.BoatID).SingleAsync();
             Assert.Equal("Fire in engine area, flames spreading!", stored.AlertMessage);
@@ -86,10 +83,8 @@ namespace BackEnd.Tests
         {
             var boat = await _host.RegisterBoat("+919811000031", "1", "alert-owner-key");
 
-            await _host.Post("api/Device/AlertsAndEvents", HostFixture.Packet("003", boat.DeviceID, "13.1$80.3$A", DateTime.UtcNow,
-                Msg(("tps", "13.1$80.3"), ("tts", "2026-01-01 10:00:00"), ("ttp", "1"), ("tnm", "Smoke"), ("tpr", "EngineRoom"))));
-            await _host.Post("api/Device/AlertsAndEvents", HostFixture.Packet("004", boat.DeviceID, "13.1$80.3$A", DateTime.UtcNow,
-                Msg(("tps", "13.1$80.3"), ("tts", "2026-01-01 10:00:00"), ("ttp", "Door"), ("tpr", "CaptionRoom"))));
+            await _host.Message("AlertsAndEvents", "003", boat, "13.1$80.3", ("ttp", "1"), ("tnm", "Smoke"), ("tpr", "EngineRoom"));
+            await _host.Message("AlertsAndEvents", "004", boat, "13.1$80.3", ("ttp", "Door"), ("tpr", "CaptionRoom"));
 
             Assert.Equal("Smoke", (await _host.Db.Alertdata.Find(a => a.BoatID == boat.BoatID).SingleAsync()).AlertName);
             Assert.Equal("Door", (await _host.Db.Eventdata.Find(e => e.BoatID == boat.BoatID).SingleAsync()).EventType);
@@ -119,10 +114,9 @@ namespace BackEnd.Tests
         public async Task OnDemandWeather_answers_the_weather_message_for_the_boats_position()
         {
             var boat = await _host.RegisterBoat("+919811000051");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "10.5$76.2$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await _host.KeepAlive(boat, "10.5$76.2$A");
 
-            var answer = await _host.Post("api/Device/OnDemandWeatherdata", HostFixture.Packet("005", boat.DeviceID, "10.5$76.2$A", DateTime.UtcNow,
-                Msg(("tps", "10.5$76.2"), ("tts", "2026-01-01 10:00:00"), ("RQD", DateTime.UtcNow.ToString("yyyyMMdd")))));
+            var answer = await _host.Message("OnDemandWeatherdata", "005", boat, "10.5$76.2", ("RQD", DateTime.UtcNow.ToString("yyyyMMdd")));
 
             var parts = answer.GetProperty("message").GetString().Split('$');
             var weather = await _host.Db.BoatWeather.Find(w => w.BoatID == boat.BoatID).SingleAsync();
@@ -130,7 +124,7 @@ namespace BackEnd.Tests
             Assert.Equal(10.5, weather.Weather.Latitude);
             Assert.Equal(Math.Round(StandIns.HttpStandIns.Compute("airTemperature", 10.5, 76.2,
                 new DateTimeOffset(DateTime.ParseExact(parts[0], "yyyyMMddHH", null), TimeSpan.Zero).ToUnixTimeSeconds()), 1).ToString(System.Globalization.CultureInfo.InvariantCulture), parts[1]);
-            Assert.Equal("1", (await _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "Weather").SingleAsync()).MessageStatus);
+            Assert.Equal("1", (await _host.Db.forwardMessageData.Find(f => f.CustomMessage == answer.GetProperty("message").GetString()).SingleAsync()).MessageStatus);
         }
 
         [Fact]
@@ -145,11 +139,11 @@ namespace BackEnd.Tests
         public async Task PostSosAlerts_queues_a_message_delivered_on_the_next_keep_alive()
         {
             var boat = await _host.RegisterBoat("+919811000061");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13$80$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await _host.KeepAlive(boat, "13$80$A");
 
             var posted = await _host.Post("api/SOS/PostSosAlerts", new { DeviceSerialNo = new[] { boat.DeviceSerialNo, "no-such-device" }, Messagetype = "114" });
-            var delivered = await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13$80$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
-            var nothingLeft = await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13$80$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            var delivered = await _host.KeepAlive(boat, "13$80$A");
+            var nothingLeft = await _host.KeepAlive(boat, "13$80$A");
 
             Assert.Equal(1, posted.GetProperty("insertedRecords").GetArrayLength());
             Assert.Equal("114", delivered.GetProperty("message").GetString());
@@ -160,8 +154,7 @@ namespace BackEnd.Tests
         public async Task Messages_of_a_users_boats_and_of_one_boat_and_the_SOS_report()
         {
             var boat = await _host.RegisterBoat("+919811000071");
-            await _host.Post("api/Device/SOSData", HostFixture.Packet("002", boat.DeviceID, "13.1$80.3$A", DateTime.UtcNow,
-                Msg(("tps", "13.1$80.3"), ("tts", "2026-01-01 10:00:00"), ("sos", "2$Engine dead"))));
+            await _host.Message("SOSData", "002", boat, "13.1$80.3", ("sos", "2$Engine dead"));
             await _host.Post("api/SOS/PostSosAlerts", new { DeviceSerialNo = new[] { boat.DeviceSerialNo }, Messagetype = "108" });
 
             var mine = await _host.Get("api/SOS/GetIncomingOutgoingMessages?userId=" + boat.OwnerId);
@@ -188,8 +181,8 @@ namespace BackEnd.Tests
         public async Task GPS_without_the_A_flag_is_not_a_position()
         {
             var boat = await _host.RegisterBoat("+919811000081");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "9.9$78.1$A", DateTime.UtcNow.AddMinutes(-5), HostFixture.KeepAliveData()));
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "1.1$2.2$V", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await _host.KeepAlive(boat, "9.9$78.1$A", 5);
+            await _host.KeepAlive(boat, "1.1$2.2$V");
 
             var shown = await _host.Get("api/Boat/GetBoatById?BoatID=" + boat.BoatID);
 

@@ -82,17 +82,9 @@ namespace BackEnd.Tests
 
         public static string Unique() => Interlocked.Increment(ref _unique).ToString("D4");
 
-        public async Task<JsonElement> Get(string url)
-        {
-            var response = await Client.GetAsync(url);
-            return await Read(response);
-        }
+        public async Task<JsonElement> Get(string url) => await Read(await Client.GetAsync(url));
 
-        public async Task<JsonElement> Post(string url, object body = null)
-        {
-            var response = await Client.PostAsJsonAsync(url, body ?? new { }, AsSent);
-            return await Read(response);
-        }
+        public async Task<JsonElement> Post(string url, object body = null) => await Read(await Client.PostAsJsonAsync(url, body ?? new { }, AsSent));
 
         private static async Task<JsonElement> Read(HttpResponseMessage response)
         {
@@ -118,6 +110,17 @@ namespace BackEnd.Tests
             return await Db.boatmodel.Find(b => b.RegistrationNo == "REG" + id).FirstAsync();
         }
 
+        public Task<UserModels> User(string contact) => Db._usersCollection.Find(u => u.Contact == contact).FirstOrDefaultAsync();
+
+        /// <summary>A keep-alive (PKT 001) from the boat's device, stamped the given minutes ago.</summary>
+        public Task<JsonElement> KeepAlive(BoatModel boat, string gps, double minutesAgo = 0) =>
+            Post("api/Device/KeepAliveData", Packet("001", boat.DeviceID, gps, DateTime.UtcNow.AddMinutes(-minutesAgo), KeepAliveData()));
+
+        /// <summary>A device packet with one message: the position, a fixed device time and the fields.</summary>
+        public Task<JsonElement> Message(string route, string pkt, BoatModel boat, string position, params (string Key, string Value)[] fields) =>
+            Post("api/Device/" + route, Packet(pkt, boat.DeviceID, position + "$A", DateTime.UtcNow,
+                new { Msg = new[] { fields.Prepend(("tts", "2026-01-01 10:00:00")).Prepend(("tps", position)).ToDictionary(f => f.Item1, f => f.Item2) } }));
+
         public async Task<UserModels> AddUser(string roleId, string boatId = null, string mobileKey = null)
         {
             var id = Unique();
@@ -142,9 +145,7 @@ namespace BackEnd.Tests
             WST = new { Wst = "0", Wtp = "13.08$80.27", Wdt = "2026-01-01 00:00:00", Wda = "5$90$70$30$0" }
         };
 
-        /// <summary>
-        /// Reads again, for a bounded time, until the check holds: for what a route stores without awaiting it.
-        /// </summary>
+        /// <summary>Reads until the check holds (5 s at most), for what a route stores unawaited.</summary>
         public static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> holds)
         {
             var value = await read();

@@ -27,11 +27,11 @@ namespace BackEnd.Tests
         public async Task Satellite_messages_of_kinds_0_to_3_are_stored_by_kind()
         {
             var boat = await _host.RegisterBoat("+919833000001", "1", "sat-owner-key");
-            var stamp = DateTime.UtcNow.ToString("dd-MM-yyyy HH:mm:ss");
+            var now = DateTime.UtcNow;
+            var stamp = now.ToString("dd-MM-yyyy HH:mm:ss");
 
             await Satellite(boat, "m1", $"{{13.1,80.2,A,{stamp} 16,2,0}}");
             await Received(boat.BoatID, 1);
-            var daily = await HostFixture.Eventually(() => _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "AverageWeather").FirstOrDefaultAsync(), f => f != null);
             await Satellite(boat, "m2", $"{{13.1,80.2,A,{stamp} 16,2,1,0C}}");
             await Received(boat.BoatID, 2);
             await Satellite(boat, "m3", $"{{13.1,80.2,A,{stamp} 16,1,2,Net stuck}}");
@@ -42,22 +42,19 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "", "Engine failure in rough sea, require towing.", "Net stuck", "" }, messages.Select(m => m.AlertMessage));
             Assert.Equal(new[] { "Voyage", "Voyage", "Arm", "Disarm" }, messages.Select(m => m.BoatStatus));
             Assert.Equal("+05:30", messages[0].TimeZone);
-            Assert.Equal(DateTime.ParseExact(stamp, "dd-MM-yyyy HH:mm:ss", null).ToString("yyyy-MM-dd HH:mm:ss"), messages[0].GeneratedDeviceTime);
+            Assert.Equal(now.ToString("yyyy-MM-dd HH:mm:ss"), messages[0].GeneratedDeviceTime);
             Assert.Equal(DateTime.UtcNow.ToString("dd-MM-yyyy"), messages[3].WeatherRequestedDate);
             Assert.Equal(2, _host.Pushes().Count(p => p.GetProperty("token").GetString() == "sat-owner-key" && p.GetProperty("title").GetString() == "SOS Alerts"));
-            Assert.Equal("Queued", daily?.MessageStatus);
-            var weather = await HostFixture.Eventually(() => _host.Db.forwardMessageData.Find(f => f.BoatID == boat.BoatID && f.MessageType == "Weather").FirstOrDefaultAsync(), f => f != null);
-            Assert.Equal("Queued", weather?.MessageStatus);
+            var queued = await HostFixture.Eventually(() => _host.Db.forwardMessageData.Find(f => f.DeviceSerialNo == boat.DeviceSerialNo).ToListAsync(), f => f.Count == 2);
+            Assert.Equal(new[] { (9, "Queued"), (10, "Queued") }, queued.Select(f => (f.CustomMessage.Split('$').Length, f.MessageStatus)).Order());
         }
 
         [Fact]
         public async Task A_users_notifications_are_listed_counted_read_and_deleted()
         {
             var boat = await _host.RegisterBoat("+919833000011", "1", "notify-key");
-            await _host.Post("api/Device/AlertsAndEvents", HostFixture.Packet("003", boat.DeviceID, "13$80$A", DateTime.UtcNow,
-                new { Msg = new[] { new Dictionary<string, string> { ["tps"] = "13$80", ["tts"] = "2026-01-01 10:00:00", ["ttp"] = "1", ["tnm"] = "Bilge", ["tpr"] = "EngineRoom" } } }));
-            await _host.Post("api/Device/SOSData", HostFixture.Packet("002", boat.DeviceID, "13$80$A", DateTime.UtcNow,
-                new { Msg = new[] { new Dictionary<string, string> { ["tps"] = "13$80", ["tts"] = "2026-01-01 10:00:00", ["sos"] = "1$08" } } }));
+            await _host.Message("AlertsAndEvents", "003", boat, "13$80", ("ttp", "1"), ("tnm", "Bilge"), ("tpr", "EngineRoom"));
+            await _host.Message("SOSData", "002", boat, "13$80", ("sos", "1$08"));
             var sos = await Received(boat.BoatID, 1);
 
             var alerts = await _host.Get($"api/Notification/GetNotificationsbyuserId?UserId={boat.OwnerId}&notificationType=1");
@@ -107,6 +104,7 @@ namespace BackEnd.Tests
             await _host.Db.KeepAlivedata.InsertOneAsync(new KeepAliveData { BoatID = south.BoatID, MAC = south.DeviceID, GPS = "8.0$77.0$A", CurrentTimeStamp = "2026-01-01 10:00:00" });
 
             using var scope = _host.Factory.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<IWeatherService>().SyncWeatherForAllBoatsAsync();
             await scope.ServiceProvider.GetRequiredService<IWeatherService>().SyncWeatherForAllBoatsAsync();
 
             var northWeather = await _host.Db.BoatWeather.Find(w => w.BoatID == north.BoatID).SingleAsync();

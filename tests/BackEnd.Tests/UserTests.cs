@@ -15,13 +15,11 @@ namespace BackEnd.Tests
 
         public UserTests(HostFixture host) => _host = host;
 
-        private Task<UserModels> User(string contact) => _host.Db._usersCollection.Find(u => u.Contact == contact).FirstOrDefaultAsync();
-
         [Fact]
         public async Task Users_are_inserted_read_edited_pictured_and_deleted()
         {
             await _host.Post("api/UserManagement/InsertUser", new { Username = "Anu", Contact = "+919822000001", RoleId = "5", Password = "pw" });
-            var user = await User("+919822000001");
+            var user = await _host.User("+919822000001");
             var byId = await _host.Get("api/UserManagement/GetUserById?UserId=" + user.UserId);
             await _host.Post($"api/UserManagement/EditUser?UserId={user.UserId}&UpdatedUserId=1", new { Username = "Anu K", Contact = "+919822000001" });
             using var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 7 }), "Profileimage", "me.png" } };
@@ -30,7 +28,7 @@ namespace BackEnd.Tests
 
             Assert.Equal("Anu", byId.GetProperty("username").GetString());
             Assert.Equal(HttpStatusCode.OK, upload.StatusCode);
-            var after = await User("+919822000001");
+            var after = await _host.User("+919822000001");
             Assert.Equal("Anu K", after.Username);
             Assert.EndsWith($"{user.UserId}/me.png", after.Image);
             Assert.False(after.IsActive);
@@ -45,7 +43,7 @@ namespace BackEnd.Tests
             var login = await _host.Post("api/UserManagement/Login", new { Mobileno = "919822000011", Password = "pw", MobileKey = "phone-1", OtpStatus = true });
             var wrong = await _host.Post("api/UserManagement/Login", new { Mobileno = "919822000011", Password = "bad" });
             var auto = await _host.Post("api/UserManagement/Autologin", new { Mobileno = "919822000011", MobileKey = "phone-2" });
-            var keyAfterAuto = (await HostFixture.Eventually(() => User("+919822000011"), u => u.MobileKey == "phone-2")).MobileKey;
+            var keyAfterAuto = (await HostFixture.Eventually(() => _host.User("+919822000011"), u => u.MobileKey == "phone-2")).MobileKey;
             await _host.Post("api/UserManagement/LogoutUser?UserId=" + boat.OwnerId);
 
             var otp = login.GetProperty("message").GetProperty("otp").GetString();
@@ -54,7 +52,7 @@ namespace BackEnd.Tests
             Assert.False(wrong.GetProperty("success").GetBoolean());
             Assert.Equal("Valid", auto.GetProperty("message").GetString());
             Assert.Equal("phone-2", keyAfterAuto);
-            Assert.Equal("", (await User("+919822000011")).MobileKey);
+            Assert.Equal("", (await _host.User("+919822000011")).MobileKey);
         }
 
         [Fact]
@@ -96,7 +94,7 @@ namespace BackEnd.Tests
         {
             var boat = await _host.RegisterBoat("+919822000041", "1", null, "+919822000042");
             await _host.Post("api/UserManagement/InsertAgents", new { Username = "Agent", Contact = "+919822000043", RoleId = "3" });
-            var crew = await User("+919822000042");
+            var crew = await _host.User("+919822000042");
 
             var owners = await _host.Get("api/UserManagement/GetAllOwners");
             var byRole = await _host.Get("api/UserManagement/GetUserbyRole?RoleId=5");
@@ -142,12 +140,12 @@ namespace BackEnd.Tests
             var boat = await _host.RegisterBoat("+919822000061");
 
             await _host.Post("api/UserManagement/UserInsertion", new { Username = "Deck", Contact = "+919822000062", RoleId = "5", BoatID = boat.BoatID, OwnerID = new[] { boat.OwnerId } });
-            var user = await User("+919822000062");
+            var user = await _host.User("+919822000062");
             await _host.Post("api/UserManagement/UserEdit?UserId=" + user.UserId, new { Username = "Deck Hand", Contact = "+919822000062", RoleId = "5", BoatID = boat.BoatID });
             var refused = await _host.Post("api/UserManagement/UserInsertion", new { Username = "Own", Contact = "+919822000061", BoatID = boat.BoatID });
 
             Assert.Equal(boat.BoatID, user.BoatID);
-            Assert.Equal("Deck Hand", (await User("+919822000062")).Username);
+            Assert.Equal("Deck Hand", (await _host.User("+919822000062")).Username);
             Assert.Contains("already owner", refused.GetProperty("message").GetString());
         }
 
@@ -156,7 +154,7 @@ namespace BackEnd.Tests
         {
             await _host.AddUser("2");
             var boat = await _host.RegisterBoat("+919822000071");
-            await _host.Post("api/Device/KeepAliveData", HostFixture.Packet("001", boat.DeviceID, "13$80$A", DateTime.UtcNow, HostFixture.KeepAliveData()));
+            await _host.KeepAlive(boat, "13$80$A");
 
             var admin = await _host.Get("api/UserManagement/AdminDashboard");
             var data = await _host.Get("api/UserManagement/Dashbaorddata?filter=All");
@@ -169,7 +167,7 @@ namespace BackEnd.Tests
         public async Task Owners_are_inserted_edited_read_and_deleted()
         {
             await _host.Post("api/OwnerManagement/InsertOwner", new { Username = "Selvi", Contact = "+919822000081", EmailId = "selvi@example.com", RoleId = "4" });
-            var owner = await HostFixture.Eventually(() => User("+919822000081"), u => u != null);
+            var owner = await HostFixture.Eventually(() => _host.User("+919822000081"), u => u != null);
             await _host.Post($"api/OwnerManagement/EditOwner?OwnerId={owner.UserId}&UpdatedUserId=1", new { Username = "Selvi R", Contact = "+919822000081", RoleId = "4" });
             var read = await _host.Get("api/OwnerManagement/GetOwnerById?OwnerId=" + owner.UserId);
             var all = await _host.Get("api/OwnerManagement/GetAllOwners");
@@ -177,7 +175,7 @@ namespace BackEnd.Tests
 
             Assert.Equal("Selvi R", read.GetProperty("username").GetString());
             Assert.Contains(all.EnumerateArray(), o => o.GetProperty("userId").GetString() == owner.UserId);
-            Assert.False((await User("+919822000081")).IsActive);
+            Assert.False((await _host.User("+919822000081")).IsActive);
         }
 
         [Fact]
