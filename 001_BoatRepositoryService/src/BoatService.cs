@@ -447,7 +447,7 @@ namespace BoatRepository.Service
 
                         // When the boat was not found, Delete is null, nothing matches null, and
                         // every OwnerID entry is kept.
-                        var ownerIDs = user.OwnerID?
+                        var ownerIDs = (user.OwnerID ?? new List<string>())
                             .Where(o => o.ToString() != Delete?.OwnerId)
                             .ToList();
 

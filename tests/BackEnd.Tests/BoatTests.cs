@@ -143,8 +143,10 @@ namespace BackEnd.Tests
         public async Task Deleteboat_hides_the_boat_and_takes_it_off_its_users()
         {
             var boat = await _host.RegisterBoat("+919800000071", "1", null, "+919800000072");
+            await _host.Post("api/UserManagement/UserInsertion", new { Username = "Deck", Contact = "+919800000073", BoatID = boat.BoatID });
 
             var answer = await _host.Post("api/Boat/Deleteboat?boatId=" + boat.BoatID);
+            await _host.Post("api/UserManagement/UserInsertion", new { Username = "Deck", Contact = "+919800000073", OwnerID = new[] { boat.OwnerId } });
 
             Assert.EndsWith("Deleted Successfully", answer.GetString());
             Assert.Equal("Boat data not Found", (await _host.Get("api/Boat/GetBoatById?BoatID=" + boat.BoatID)).GetString());
