@@ -45,7 +45,7 @@ namespace UserRepository.Service
         /// The new password is passed twice so the implementation can compare both entries before
         /// changing anything.
         /// </summary>
-        public bool PasswordReset(string MobileNO, string NewPassword, string ConfirmNewPassword);
+        public bool PasswordReset(string MobileNO, string NewPassword, string ConfirmNewPassword, string Otp);
         public Task<ResponseDTO> GetUserForget(string mobileNO);
         public Task<string> VerificationDetails(string Email, string Phone, string Username);
         public List<Group> GetAllGroup();

@@ -159,9 +159,9 @@ namespace UserRepository.Service
                         NotificationType = "2"
                     };
 
-                    // This check looks for active notifications for the boat with Status "2",
-                    // which are then overwritten.
-                    var exists = Notifications().Where(a => a.BoatID == boat.BoatID && a.Status == "2")
+                    // This check looks for the owner's active subscription notification of the
+                    // boat, read or not, which is then overwritten.
+                    var exists = Notifications().Where(a => a.BoatID == boat.BoatID && a.UserID == user.UserId && a.NotificationType == "2")
                                     .ToList();
 
                     // ✅ Store notification in DB
@@ -172,10 +172,8 @@ namespace UserRepository.Service
                     }
                     else
                     {
-                        // The filter is by BoatID only, so UpdateOne changes just the first
-                        // matching document, of any status or type. It sets Status back to "1",
-                        // which makes the notification unread again.
-                        var filter = Builders<NotificationData>.Filter.Eq(x => x.BoatID, boat.BoatID);
+                        // It sets Status back to "1", which makes the notification unread again.
+                        var filter = Builders<NotificationData>.Filter.Where(x => x.BoatID == boat.BoatID && x.UserID == user.UserId && x.NotificationType == "2" && x.Isactive == true);
                         var update = Builders<NotificationData>.Update
                             .Set(x => x.AlertName, notificationBody)
                             .Set(x => x.ReceivedTime, DateTime.Now.ToString())
@@ -854,7 +852,7 @@ namespace UserRepository.Service
                     locationstatus = Locationstatus,
                     BoatStatus = BoatStatus,
                     GeneratedDeviceTime = DateTime.TryParseExact(GeneratedUtcTime, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var deviceTime) ? deviceTime.ToString("yyyy-MM-dd HH:mm:ss") : GeneratedUtcTime,
-                    TimeZone = GetTimeZone(timeZone),
+                    TimeZone = timeZone == "" ? "" : GetTimeZone(timeZone),
                     WeatherRequestedDate = WeatherRequest
                 };
 

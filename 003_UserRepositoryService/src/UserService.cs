@@ -8,6 +8,7 @@ using MongoDB.Driver;
 using MongoDBContext;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -117,7 +118,6 @@ namespace UserRepository.Service
                         Username = user.Username,
                         Imageurl = user.Image,
                         Configuration = user.Configuration,
-                        password = user.Password,
                         Contact = user.Contact
                     };
                 }
@@ -126,7 +126,8 @@ namespace UserRepository.Service
             }
             catch (Exception ex)
             {
-                return null;
+                Console.WriteLine("Error UserLogin: " + ex.Message);
+                throw;
             }
         }
 
@@ -437,12 +438,13 @@ namespace UserRepository.Service
                 if (User != null)
                 {
                     var status = await SMSSend(phoneno, User.Username);
+                    _usersCollection.UpdateOne(a => a.UserId == User.UserId, Builders<UserModels>.Update.Set(a => a.Otp, status));
 
                     return new ResponseDTO()
                     {
 
-                        Success = true,
-                        Message = status,
+                        Success = status != "",
+                        Message = status != "" ? "OTP sent" : "OTP not sent",
 
                     };
 
@@ -471,19 +473,20 @@ namespace UserRepository.Service
             }
         }
 
-        public bool PasswordReset(string MobileNO, string NewPassword, string ConfirmNewPassword)
+        public bool PasswordReset(string MobileNO, string NewPassword, string ConfirmNewPassword, string Otp)
         {
             try
             {
                 var data = _usersCollection.Find(a => a.Contact == MobileNO && a.IsActive == true).FirstOrDefault();
 
-                if (data != null)
+                if (data != null && !string.IsNullOrEmpty(Otp) && data.Otp == Otp)
                 {
                     var filter = Builders<UserModels>.Filter.Eq(a => a.UserId, data.UserId);
                     var update = Builders<UserModels>.Update
                         .Set(a => a.NewPassword, NewPassword)
                         .Set(a => a.ConfirmNewPassword, ConfirmNewPassword)
-                        .Set(a => a.Password, NewPassword);
+                        .Set(a => a.Password, NewPassword)
+                        .Set(a => a.Otp, null);
                     _usersCollection.UpdateOne(filter, update);
                     return true;
                 }
@@ -700,7 +703,7 @@ namespace UserRepository.Service
             try
             {
                 var groups = await _groupModel.Find(a => a.IsActive == true).ToListAsync();
-                var users = await _usersCollection.Find(a => a.IsActive == true && a.RoleId == "3").ToListAsync();
+                var users = (await _usersCollection.Find(a => a.IsActive == true).ToListAsync()).Where(u => (u.RoleId ?? "").Split(',').Contains("3")).ToList();
 
                 return groups.Select(g => new GroupRequest
                 {
@@ -975,7 +978,7 @@ namespace UserRepository.Service
                         .Set(a => a.Contact, !string.IsNullOrEmpty(userModel.Contact) ? userModel.Contact : existingUser.Contact)
                         .Set(a => a.RoleId, roles)
                         .Set(a => a.BoatID, NewBoatID)
-                        .Set(a => a.Configuration, userModel.Configuration)
+                        .Set(a => a.Configuration, userModel.Configuration ?? existingUser.Configuration)
                         .Set(a => a.UpdatedDate, DateTime.Now.ToString())
                         .Set(a => a.UpdatedBy, userId);
 
@@ -1608,7 +1611,7 @@ namespace UserRepository.Service
             if (string.IsNullOrWhiteSpace(value))
                 return null;
 
-            if (DateTime.TryParse(value, out DateTime parsed))
+            if (DateTime.TryParse(value, null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime parsed))
             {
                 // If already UTC, return as-is
                 if (parsed.Kind == DateTimeKind.Utc)

@@ -18,6 +18,9 @@ namespace Models
         public string Password { get; set; }
         public string NewPassword { get; set; }
         public string ConfirmNewPassword { get; set; }
+        /// <summary>The code last sent by SMS for a password reset; never sent to a client.</summary>
+        [JsonIgnore]
+        public string Otp { get; set; }
         public string Aadharno { get; set; }
         public string PermitID { get; set; }
         public string Country { get; set; }
@@ -58,6 +61,7 @@ namespace Models
         public string MobileNo { get; set; }
         public string NewPassword { get; set; }
         public string ConfirmNewPassword { get; set; }
+        public string Otp { get; set; }
     }
 
     public class BulkNotification

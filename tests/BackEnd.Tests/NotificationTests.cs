@@ -37,14 +37,16 @@ namespace BackEnd.Tests
             await Satellite(boat, "m3", $"{{13.1,80.2,A,{stamp} 16,1,2,Net stuck}}");
             await Received(boat.BoatID, 3);
             await Satellite(boat, "m4", $"{{13.1,80.2,A,{stamp} 16,0,3,0,{DateTime.UtcNow:yyyyMMdd}}}");
-            var messages = await Received(boat.BoatID, 4);
+            await Received(boat.BoatID, 4);
+            await Satellite(boat, "m5", $"{{13.1,80.2,A,{stamp},1,2,No zone}}");
+            var messages = await Received(boat.BoatID, 5);
 
-            Assert.Equal(new[] { "", "Engine failure in rough sea, require towing.", "Net stuck", "" }, messages.Select(m => m.AlertMessage));
-            Assert.Equal(new[] { "Voyage", "Voyage", "Arm", "Disarm" }, messages.Select(m => m.BoatStatus));
+            Assert.Equal(new[] { "", "Engine failure in rough sea, require towing.", "Net stuck", "", "No zone" }, messages.Select(m => m.AlertMessage));
+            Assert.Equal(new[] { "Voyage", "Voyage", "Arm", "Disarm", "Arm" }, messages.Select(m => m.BoatStatus));
             Assert.Equal("+05:30", messages[0].TimeZone);
             Assert.Equal(now.ToString("yyyy-MM-dd HH:mm:ss"), messages[0].GeneratedDeviceTime);
             Assert.Equal(DateTime.UtcNow.ToString("dd-MM-yyyy"), messages[3].WeatherRequestedDate);
-            Assert.Equal(2, _host.Pushes().Count(p => p.GetProperty("token").GetString() == "sat-owner-key" && p.GetProperty("title").GetString() == "SOS Alerts"));
+            Assert.Equal(3, _host.Pushes().Count(p => p.GetProperty("token").GetString() == "sat-owner-key" && p.GetProperty("title").GetString() == "SOS Alerts"));
             var queued = await HostFixture.Eventually(() => _host.Db.forwardMessageData.Find(f => f.DeviceSerialNo == boat.DeviceSerialNo).ToListAsync(), f => f.Count == 2);
             Assert.Equal(new[] { (9, "Queued"), (10, "Queued") }, queued.Select(f => (f.CustomMessage.Split('$').Length, f.MessageStatus)).Order());
         }
@@ -86,12 +88,15 @@ namespace BackEnd.Tests
                 await _host.Db.Subscriptiondata.UpdateOneAsync(s => s.BoatID == boat.BoatID,
                     Builders<SubscriptionModel>.Update.Set(s => s.Validity, DateTime.Now.AddDays(days).ToString("dd-MM-yyyy")));
 
+            await _host.Db.NotificationData.InsertOneAsync(new NotificationData { NotificationID = "read-alert", BoatID = soon.BoatID, AlertName = "Alert: Bilge", Isactive = true, Status = "2", NotificationType = "1" });
+
             using var scope = _host.Factory.Services.CreateScope();
             await ActivatorUtilities.CreateInstance<NotificationService>(scope.ServiceProvider).CheckSubscriptionsForAllUsers();
 
             var reminded = _host.Pushes().Where(p => p.GetProperty("title").GetString() == "Subscription Expiring!").Select(p => p.GetProperty("token").GetString()).ToList();
             Assert.Equal(new[] { "soon-key" }, reminded);
-            Assert.Equal("2", (await _host.Db.NotificationData.Find(n => n.BoatID == soon.BoatID).SingleAsync()).NotificationType);
+            Assert.Equal("2", (await _host.Db.NotificationData.Find(n => n.BoatID == soon.BoatID && n.NotificationID != "read-alert").SingleAsync()).NotificationType);
+            Assert.Equal("Alert: Bilge", (await _host.Db.NotificationData.Find(n => n.NotificationID == "read-alert").SingleAsync()).AlertName);
         }
 
         [Fact]

@@ -42,14 +42,17 @@ namespace BackEnd.Tests
 
             var login = await _host.Post("api/UserManagement/Login", new { Mobileno = "919822000011", Password = "pw", MobileKey = "phone-1", OtpStatus = true });
             var wrong = await _host.Post("api/UserManagement/Login", new { Mobileno = "919822000011", Password = "bad" });
-            var auto = await _host.Post("api/UserManagement/Autologin", new { Mobileno = "919822000011", MobileKey = "phone-2" });
-            var keyAfterAuto = (await HostFixture.Eventually(() => _host.User("+919822000011"), u => u.MobileKey == "phone-2")).MobileKey;
+            var noPassword = await _host.Post("api/UserManagement/Autologin", new { Mobileno = "919822000011", MobileKey = "phone-x" });
+            var auto = await _host.Post("api/UserManagement/Autologin", new { Mobileno = "919822000011", Password = "pw", MobileKey = "phone-2" });
+            var keyAfterAuto = (await _host.User("+919822000011")).MobileKey;
             await _host.Post("api/UserManagement/LogoutUser?UserId=" + boat.OwnerId);
 
             var otp = login.GetProperty("message").GetProperty("otp").GetString();
             Assert.Matches("^[0-9]{6}$", otp);
             Assert.Contains(_host.Http.SentSms, s => s.Number == "9822000011" && s.Message.Contains(otp));
+            Assert.False(login.GetProperty("message").TryGetProperty("password", out _));
             Assert.False(wrong.GetProperty("success").GetBoolean());
+            Assert.False(noPassword.GetProperty("success").GetBoolean());
             Assert.Equal("Valid", auto.GetProperty("message").GetString());
             Assert.Equal("phone-2", keyAfterAuto);
             Assert.Equal("", (await _host.User("+919822000011")).MobileKey);
@@ -62,11 +65,13 @@ namespace BackEnd.Tests
 
             var known = await _host.Post("api/UserManagement/ForgetPassword?mobileNO=919822000021");
             var unknown = await _host.Post("api/UserManagement/ForgetPassword?mobileNO=919822999999");
-            await _host.Post("api/UserManagement/ResetPassword", new { MobileNo = "919822000021", NewPassword = "new", ConfirmNewPassword = "new" });
+            var code = _host.Http.SentSms.Last(s => s.Number == "9822000021").Message[^6..];
+            var guessed = await _host.Post("api/UserManagement/ResetPassword", new { MobileNo = "919822000021", NewPassword = "bad", ConfirmNewPassword = "bad" });
+            await _host.Post("api/UserManagement/ResetPassword", new { MobileNo = "919822000021", NewPassword = "new", ConfirmNewPassword = "new", Otp = code });
             var login = await _host.Post("api/UserManagement/Login", new { Mobileno = "919822000021", Password = "new" });
 
-            var code = known.GetProperty("message").GetString();
-            Assert.Contains(_host.Http.SentSms, s => s.Number == "9822000021" && s.Message.Contains(code));
+            Assert.DoesNotContain(code, known.ToString());
+            Assert.False(guessed.GetProperty("success").GetBoolean());
             Assert.Equal("User Not Matched....!", unknown.GetProperty("message").GetString());
             Assert.True(login.GetProperty("success").GetBoolean());
         }
@@ -95,6 +100,8 @@ namespace BackEnd.Tests
             var boat = await _host.RegisterBoat("+919822000041", "1", null, "+919822000042");
             await _host.Post("api/UserManagement/InsertAgents", new { Username = "Agent", Contact = "+919822000043", RoleId = "3" });
             var crew = await _host.User("+919822000042");
+            var ownerAndAgent = await _host.AddUser("4,3");
+            await _host.Db._usersCollection.InsertOneAsync(new UserModels { UserId = "880", Contact = "+919822000044", OwnerID = new() { boat.OwnerId }, IsActive = true });
 
             var owners = await _host.Get("api/UserManagement/GetAllOwners");
             var byRole = await _host.Get("api/UserManagement/GetUserbyRole?RoleId=5");
@@ -103,8 +110,11 @@ namespace BackEnd.Tests
             var appUser = await _host.Get("api/UserManagement/GetAllappUsersbyUserID?UserID=" + crew.UserId);
 
             Assert.Contains(owners.EnumerateArray(), u => u.GetProperty("userId").GetString() == boat.OwnerId);
+            Assert.Contains(owners.EnumerateArray(), u => u.GetProperty("userId").GetString() == ownerAndAgent.UserId);
             Assert.Contains(byRole.EnumerateArray(), u => u.GetProperty("userId").GetString() == crew.UserId);
             Assert.Contains(agents.EnumerateArray(), u => u.GetProperty("contact").GetString() == "+919822000043");
+            Assert.Contains(agents.EnumerateArray(), u => u.GetProperty("userId").GetString() == ownerAndAgent.UserId);
+            Assert.False(appUsers[0].TryGetProperty("password", out _));
             Assert.Equal(boat.BoatID, appUsers.EnumerateArray().Single().GetProperty("boatId").GetString());
             Assert.Equal(boat.BoatName, appUser.EnumerateArray().Single().GetProperty("boatName").GetString());
         }
@@ -143,10 +153,13 @@ namespace BackEnd.Tests
             var user = await _host.User("+919822000062");
             await _host.Post("api/UserManagement/UserEdit?UserId=" + user.UserId, new { Username = "Deck Hand", Contact = "+919822000062", RoleId = "5", BoatID = boat.BoatID });
             var refused = await _host.Post("api/UserManagement/UserInsertion", new { Username = "Own", Contact = "+919822000061", BoatID = boat.BoatID });
+            await _host.Db._usersCollection.InsertOneAsync(new UserModels { UserId = boat.OwnerId[..^1], Contact = "+919822000063", RoleId = "5", IsActive = true });
+            var notOwner = await _host.Post("api/UserManagement/UserInsertion", new { Username = "Near", Contact = "+919822000063", BoatID = boat.BoatID });
 
             Assert.Equal(boat.BoatID, user.BoatID);
             Assert.Equal("Deck Hand", (await _host.User("+919822000062")).Username);
             Assert.Contains("already owner", refused.GetProperty("message").GetString());
+            Assert.True(notOwner.GetProperty("success").GetBoolean());
         }
 
         [Fact]

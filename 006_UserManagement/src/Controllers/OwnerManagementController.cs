@@ -25,7 +25,7 @@ namespace UserManagement.Controllers
         }
 
         [HttpPost("InsertOwner")]
-        public ActionResult InsertOwner(UserModels Owner)
+        public async Task<ActionResult> InsertOwner(UserModels Owner)
         {
             try
             {
@@ -49,8 +49,8 @@ namespace UserManagement.Controllers
                         }
                         else
                         {
-                            _userService.InsertUser(Owner);
-                            return CreatedAtAction("GetOwnerById", new { Owner.UserId }, Owner.UserId + " - Owner inserted successfully");
+                            await _userService.InsertUser(Owner);
+                            return CreatedAtAction("GetOwnerById", new { OwnerId = Owner.UserId }, Owner.UserId + " - Owner inserted successfully");
                         }
                     }
                 }

@@ -361,7 +361,7 @@ namespace UserManagement.Controllers
                     return BadRequest("Invalid mobile number. Only digits allowed. ");
                 }
                 userModel.MobileNo = "+" + userModel.MobileNo;
-                var result = _userService.PasswordReset(userModel.MobileNo, userModel.NewPassword, userModel.ConfirmNewPassword);
+                var result = _userService.PasswordReset(userModel.MobileNo, userModel.NewPassword, userModel.ConfirmNewPassword, userModel.Otp);
                 if (result)
                 {
                     return Ok(new { success = true, message = "Password Reset Successfully" });
@@ -427,7 +427,7 @@ namespace UserManagement.Controllers
         {
             try
             {
-                var agents = _usersCollection.Find(c => c.IsActive == true && c.RoleId == "4").ToList();
+                var agents = _usersCollection.Find(c => c.IsActive == true).ToList().Where(c => (c.RoleId ?? "").Split(',').Contains("4")).ToList();
                 return Ok(agents);
             }
             catch (Exception ex)
@@ -447,7 +447,7 @@ namespace UserManagement.Controllers
                     Log.writelog("GetUserbyRole - RoleId is required");
                     return BadRequest("GetUserbyRole - RoleId is required");
                 }
-                var agents = _usersCollection.Find(c => c.IsActive == true && c.RoleId == RoleId).ToList();
+                var agents = _usersCollection.Find(c => c.IsActive == true).ToList().Where(c => (c.RoleId ?? "").Split(',').Contains(RoleId)).ToList();
                 return Ok(agents);
             }
             catch (Exception ex)
@@ -462,8 +462,9 @@ namespace UserManagement.Controllers
         {
             try
             {
-                var agents = _usersCollection.Find(c => c.IsActive == true && c.RoleId == "3")
-                    .Project(c => new
+                var agents = _usersCollection.Find(c => c.IsActive == true).ToList()
+                    .Where(c => (c.RoleId ?? "").Split(',').Contains("3"))
+                    .Select(c => new
                     {
                         c.UserId,
                         c.Username,
@@ -489,7 +490,7 @@ namespace UserManagement.Controllers
                     return BadRequest("Invalid OwnerID. OwnerID must be greater than 0.");
                 }
                 var users = _usersCollection.Find(c => c.IsActive == true && c.OwnerID.Contains(OwnerID.ToString()))
-                    .ToList().Where(c => c.RoleId.Split(',').Contains("5"))
+                    .ToList().Where(c => (c.RoleId ?? "").Split(',').Contains("5"))
                     .ToList();
 
                 var boats = _boatmodel
@@ -513,7 +514,6 @@ namespace UserManagement.Controllers
                             u.RoleId,
                             u.Region,
                             u.PermitID,
-                            u.Password,
                             u.OwnerID,
                             u.MobileKey,
                             u.IsActive,
@@ -559,7 +559,7 @@ namespace UserManagement.Controllers
                     return BadRequest("Invalid UserID. Only alphanumeric characters (1-9) are allowed.");
                 }
                 var users = _usersCollection.Find(c => c.IsActive == true && c.UserId == UserID)
-                    .ToList().Where(c => c.RoleId.Split(',').Contains("5"))
+                    .ToList().Where(c => (c.RoleId ?? "").Split(',').Contains("5"))
                     .ToList();
 
                 var boats = _boatmodel.Find(a => a.IsActive == true).ToList();                
@@ -590,7 +590,6 @@ namespace UserManagement.Controllers
                                 u.RoleId,
                                 u.Region,
                                 u.PermitID,
-                                u.Password,
                                 u.OwnerID,
                                 u.MobileKey,
                                 u.IsActive,
@@ -814,7 +813,7 @@ namespace UserManagement.Controllers
                         foreach (var boatId in boatIds)
                         {
                             var boat = await _boatmodel.Find(b => b.BoatID == boatId).FirstOrDefaultAsync();
-                            if (boat != null && boat.OwnerId != null && boat.OwnerId.Contains(users.UserId))
+                            if (boat != null && boat.OwnerId != null && boat.OwnerId == users.UserId)
                             {
                                 invalidBoats.Add(boatId);
                             }
@@ -1022,7 +1021,7 @@ namespace UserManagement.Controllers
                 {
                     userLogin.Mobileno = "+" + userLogin.Mobileno;
                 }
-                var users = await _usersCollection.Find(a => a.Contact == userLogin.Mobileno && a.IsActive ==true ).FirstOrDefaultAsync();
+                var users = await _usersCollection.Find(a => a.Contact == userLogin.Mobileno && a.Password == userLogin.Password && a.IsActive ==true ).FirstOrDefaultAsync();
                 if (users == null)
                 {
                     return Ok(new {success = false, message ="User not found"});
@@ -1034,7 +1033,7 @@ namespace UserManagement.Controllers
                 var filter = Builders<UserModels>.Filter.Eq(u => u.Contact, userLogin.Mobileno) &
                      Builders<UserModels>.Filter.Eq(u => u.IsActive, true);
                 var update = Builders<UserModels>.Update.Set(u => u.MobileKey, userLogin.MobileKey);
-                _usersCollection.UpdateOneAsync(filter, update);
+                await _usersCollection.UpdateOneAsync(filter, update);
                 return Ok(new { success = true, message = "Valid" });
             }
             catch (Exception ex)
