@@ -82,8 +82,8 @@ namespace BoatRepository.Service
         }
         /// <summary>
         /// Same as _GetBoatByUserId, except that a user with RoleId "2" and no BoatID gets every
-        /// active boat. Any other role with no BoatID gets an empty list. An inactive or unknown
-        /// UserID leaves user null, and the dereference below then throws.
+        /// active boat. Any other role with no BoatID gets an empty list, as does an inactive or
+        /// unknown UserID.
         /// </summary>
         public List<BoatWithOwnerDto> GetBoatByUser(string UserID)
         {
@@ -92,7 +92,10 @@ namespace BoatRepository.Service
                 var users = _usersCollection.Find(a => a.IsActive == true).ToList();
                 var ports = _ports.Find(p => true).ToList();
                 var user = users.FirstOrDefault(u => u.UserId == UserID);
-
+                if (user == null)
+                {
+                    return new List<BoatWithOwnerDto>();
+                }
 
                 List<BoatModel> boatdata;
                 // The role "2" branch applies only when BoatID is empty. A role "2" user with
@@ -377,8 +380,12 @@ namespace BoatRepository.Service
                 var ports = await _ports.Find(p => true).ToListAsync();
                 List<BoatModel> boatdata;
 
-                // An inactive or unknown UserID leaves user null, so this line throws. Role "2"
-                // sees every active boat, ignoring BoatID.
+                // An inactive or unknown UserID gets an empty list. Role "2" sees every active
+                // boat, ignoring BoatID.
+                if (user == null)
+                {
+                    return new List<BoatWithOwnerDto>();
+                }
                 if (user.RoleId == "2")
                 {
                     boatdata = await _boatModel.Find(a => a.IsActive == true).ToListAsync();
@@ -439,10 +446,8 @@ namespace BoatRepository.Service
                     bool isSubscriptionExpired = false;
                     if (subscription != null && !string.IsNullOrWhiteSpace(subscription.Validity))
                     {
-                        // Unlike the first loop, Validity is not trimmed here, so a value with
-                        // surrounding spaces can trigger the update above yet still show its old
-                        // status in this response.
-                        if (DateTime.TryParseExact(subscription.Validity, "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiryDate))
+                        // Validity is trimmed as in the first loop.
+                        if (DateTime.TryParseExact(subscription.Validity.Trim(), "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiryDate))
                         {
                             if (DateTime.Today > expiryDate)
                             {
@@ -552,8 +557,9 @@ namespace BoatRepository.Service
 
                 return $"{updatedCount}"; 
             }
-            catch
+            catch (Exception ex)
             {
+                Console.WriteLine($"Error UpdateSubscriptionStatus: {ex.Message}");
                 return $"";
             }
         }
@@ -571,6 +577,10 @@ namespace BoatRepository.Service
                 var ports = await _ports.Find(p => true).ToListAsync();
                 List<BoatModel> boatdata;
 
+                if (user == null)
+                {
+                    return new List<BoatWithOwnerDto>();
+                }
                 if (user.RoleId == "2")
                 {
                     boatdata = await _boatModel.Find(a => a.IsActive == true).ToListAsync();

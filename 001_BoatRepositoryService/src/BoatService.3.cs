@@ -76,11 +76,11 @@ namespace BoatRepository.Service
                     .ToList() ?? new List<string>();
 
                 List<BoatModel> boats;
-                if (users.RoleId == "2")   // Admin → all boats
+                if (roleIds.Contains("2"))   // Admin → all boats
                 {
                     boats = _boatModel.Find(boat => boat.IsActive == true).ToList();
                 }
-                else if (users.RoleId == "3") // Agent → boats from regions
+                else if (roleIds.Contains("3")) // Agent → boats from regions
                 {
                     if (users.GroupIds == null || !users.GroupIds.Any())
                         return new List<BoatWithOwnerDto>();

@@ -19,28 +19,26 @@ namespace BoatRepository.Service
         /// </summary>
         public GPSEntry _GetLatestActiveGPS(string boatId)
         {
-            // Each record type is read separately: only the newest record per collection is
-            // fetched, whatever its status, and the Active filter is applied only after all four
-            // are merged. An older active fix in a collection whose newest record is invalid is
-            // therefore never considered.
+            // Each record type is read separately: the newest active record per collection is
+            // fetched, so an invalid newest record does not hide an older active fix.
             var lat = null as string;
             var lon = null as string;
             var status = null as string;
 
             // Fetch latest from each collection first
-            var deviceData = _devicedata.Find(a => a.BoatID == boatId)
+            var deviceData = _devicedata.Find(a => a.BoatID == boatId && a.GPS.Contains("$A"))
                 .SortByDescending(x => x.CurrentTimeStamp)
                 .FirstOrDefault();
 
-            var sosData = _SosNotification.Find(a => a.BoatID == boatId)
+            var sosData = _SosNotification.Find(a => a.BoatID == boatId && a.locationstatus == "Active")
                 .SortByDescending(x => x.GeneratedDeviceTime)
                 .FirstOrDefault();
 
-            var alertData = _Alertdata.Find(a => a.BoatID == boatId)
+            var alertData = _Alertdata.Find(a => a.BoatID == boatId && a.locationstatus == "Active")
                 .SortByDescending(x => x.CurrentTimeStamp)
                 .FirstOrDefault();
 
-            var eventData = _Eventdata.Find(a => a.BoatID == boatId)
+            var eventData = _Eventdata.Find(a => a.BoatID == boatId && a.locationstatus == "Active")
                 .SortByDescending(x => x.CurrentTimeStamp)
                 .FirstOrDefault();
 
@@ -144,8 +142,11 @@ namespace BoatRepository.Service
             var boatdetails = _boatModel.Find(boat => boat.BoatID == boatId && boat.IsActive == true).FirstOrDefault();
 
 
-            // boatdetails is null when the boat is missing or inactive. Dereferencing DeviceID
-            // inside the filter then throws NullReferenceException before any query runs.
+            // boatdetails is null when the boat is missing or inactive, and there is no position.
+            if (boatdetails == null)
+            {
+                return null;
+            }
             // Keep-alive rows are also limited to the boat's current device MAC, so rows from a
             // replaced device are ignored.
             var latestKeepAlive = _KeepAlivedata.Find(a => a.BoatID == boatId && a.MAC == boatdetails.DeviceID && a.GPS.Contains("$A"))
@@ -251,13 +252,16 @@ namespace BoatRepository.Service
             // need an 11th row from a single source.
             var gpsEntries = new List<GPSEntry>();
 
-            // Same null risk as GetLatestActiveGPS: an unknown or inactive boat makes boatdetails
-            // null and the keep-alive filter throws.
+            // As in GetLatestActiveGPS, an unknown or inactive boat has no positions.
             var boatdetails = _boatModel.Find(boat => boat.BoatID == boatId && boat.IsActive == true).FirstOrDefault();
+            if (boatdetails == null)
+            {
+                return gpsEntries;
+            }
 
             // 1. Keep-alive data
             var sosnotifications = _KeepAlivedata
-                  .Find(a => a.BoatID == boatId && a.MAC == boatdetails.DeviceID)
+                  .Find(a => a.BoatID == boatId && a.MAC == boatdetails.DeviceID && a.GPS.Contains("$A"))
                   .SortByDescending(x => x.CurrentTimeStamp)
                   .Limit(10)
                   .ToList();
@@ -610,8 +614,11 @@ namespace BoatRepository.Service
                 var resultList = new List<BoatWithOwnerDto>();
                 // Get user info
                 var user = _usersCollection.Find(u => u.UserId == UserID).FirstOrDefault();
-                // A missing user makes user null and this line throws; the exception is logged and
-                // rethrown.
+                // A missing user gets an empty list.
+                if (user == null)
+                {
+                    return resultList;
+                }
                 if (user.Role == "8")
                 {
                     // Parse BoatIDs from user.BoatID (comma separated)
@@ -768,13 +775,13 @@ namespace BoatRepository.Service
                         List<TimelineSavedData> timelinesavedData = new List<TimelineSavedData>();
                         if (fleet.Port != null)
                         {
-                            // If the boat has no relation in this fleet, matchedRelation is null
-                            // and the next line throws. A null TimelineMode throws as well.
+                            // A boat with no relation in this fleet, or no TimelineMode, has no
+                            // saved timeline.
                             var matchedRelation = boatRelationMap.ContainsKey(boatId) ? boatRelationMap[boatId] : null;
-                            var groupIds = matchedRelation.TimelineMode
+                            var groupIds = matchedRelation?.TimelineMode?
                                 .Split(',')
                                 .Select(x => x.Trim())
-                                .ToList();
+                                .ToList() ?? new List<string>();
 
                             timelinesavedData = _TimelineSave
                                 .Find(u => u.SavedSelectionMode != null
@@ -898,11 +905,10 @@ namespace BoatRepository.Service
                                 var root = doc.RootElement;
                                 if (root.TryGetProperty(boatId, out var boatInfo))
                                 {
-                                    // GetRawText keeps the JSON form. A string value therefore
-                                    // includes its quotes, e.g. "\"2\"", and a quoted position
-                                    // fails int.TryParse, giving displayOrder 0.
-                                    fleetBoat = boatInfo.GetProperty("groupId").GetRawText(); ;
-                                    groupid = boatInfo.GetProperty("position").GetRawText();
+                                    // ToString gives a string value without its quotes and a
+                                    // number as written.
+                                    fleetBoat = boatInfo.GetProperty("groupId").ToString(); ;
+                                    groupid = boatInfo.GetProperty("position").ToString();
                                 }
                             }
                             // Parse ArrivalTime (keep as DateTime!)

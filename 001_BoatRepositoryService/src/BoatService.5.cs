@@ -36,10 +36,10 @@ namespace BoatRepository.Service
                 // UTC safe parsing
                 DateTime? deviceUtc = ParseUtc(deviceData?.CurrentTimeStamp);
                 DateTime? sosUtc = ParseUtc(sosData?.GeneratedDeviceTime);
-                // Here "active" means only that a timestamp parsed. No age is compared, and now
-                // always has a value.
-                bool deviceActive = now.HasValue  && deviceUtc.HasValue;
-                bool sosActive =  now.HasValue && sosUtc.HasValue ;
+                // "Active" means a timestamp parsed and is at most 5 hours old, as in
+                // GetBoatStatusInfo.
+                bool deviceActive = now.HasValue  && deviceUtc.HasValue && now - deviceUtc <= TimeSpan.FromHours(5);
+                bool sosActive =  now.HasValue && sosUtc.HasValue && now - sosUtc <= TimeSpan.FromHours(5);
                 string liveStatus = deviceActive || sosActive ? "Online" : "Offline";
                 // default safety
                 string boatStatus = "Disable";
@@ -79,11 +79,11 @@ namespace BoatRepository.Service
                 // Device Logic
 
 
-                if (now.HasValue && deviceUtc.HasValue)
+                if (deviceActive)
                 {
                     satelliteStatus = deviceData?.DATA?.MasterBridgeUnit?.Satellite?.SatelliteStatus ?? "Disable";
                 }
-                else if (now.HasValue && sosUtc.HasValue)
+                else if (sosActive)
                 {
                     // With no device reading but an SOS present, the satellite is reported as
                     // Online.
@@ -115,9 +115,9 @@ namespace BoatRepository.Service
         }
 
         /// <summary>
-        /// Returns null for blank or unparseable text. A parsed value without UTC kind keeps its
-        /// clock time and is just relabelled UTC, not converted. For example, "10:00" with no zone
-        /// becomes 10:00 UTC.
+        /// Returns null for blank or unparseable text. Text with a zone or offset is converted to
+        /// UTC; text without one is taken as UTC. For example, "10:00" with no zone becomes
+        /// 10:00 UTC.
         /// </summary>
         private DateTime? ParseUtc(string value)
         {
@@ -125,7 +125,7 @@ namespace BoatRepository.Service
                 return null;
 
             // Parse and FORCE UTC
-            if (DateTime.TryParse(value, out var dt))
+            if (DateTime.TryParse(value, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var dt))
             {
                 return dt.Kind == DateTimeKind.Utc
                     ? dt

@@ -134,7 +134,7 @@ namespace BoatRepository.Service
                                 .Set(u => u.BoatID, joinedBoats)
                                 .Set(u => u.RoleId, string.Join(",",
                                     (existingUser.RoleId ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
-                                    .Union((boatModel.Owner?.RoleId ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))))
+                                    .Union((crew.RoleId ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))))
                                 .Set(u => u.UpdatedBy, ownerUserId)
                                 .Set(u => u.OwnerID, updatedOwnerIDs)
                                 .Set(u => u.UpdatedDate, DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"));

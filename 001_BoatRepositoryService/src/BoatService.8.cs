@@ -24,6 +24,7 @@ namespace BoatRepository.Service
                 var existingBoat = GetBoatById(boatId);
                 if (existingBoat is null)
                     return null;
+                ownerUserId = existingBoat.OwnerId;
 
                 var boatUpdate = Builders<BoatModel>.Update
                     .Set(a => a.BoatName, boatModel.BoatName ?? existingBoat.BoatName)
@@ -75,7 +76,7 @@ namespace BoatRepository.Service
                             .Set(u => u.Contact, boatModel.Owner.Contact)
                             .Set(u => u.Aadharno, boatModel.Owner.Aadharno)
                             .Set(u => u.RoleId, mergedRoles)
-                            .Set(u => u.UpdatedBy, boatModel.Owner.UpdatedBy)
+                            .Set(u => u.UpdatedBy, updatedUserId)
                             .Set(u => u.UpdatedDate, DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"));
 
                         await _usersCollection.UpdateOneAsync(u => u.Id == contactOwner.Id, ownerUpdateDef);
@@ -123,7 +124,7 @@ namespace BoatRepository.Service
                 var allActiveUsers = _usersCollection.Find(u => u.IsActive && u.BoatID != null).ToList()
                     .Where(u => u.BoatID.Contains(boatId)).ToList();
 
-                var removedUsers = allActiveUsers.Where(u => !incomingUserIds.Contains(u.UserId)).ToList();
+                var removedUsers = allActiveUsers.Where(u => !incomingUserIds.Contains(u.UserId) && u.UserId != ownerUserId).ToList();
 
                 foreach (var removedUser in removedUsers)
                 {

@@ -30,6 +30,10 @@ namespace BoatRepository.Service
                 var users = _usersCollection.Find(a => a.IsActive == true).ToList();
                 var ports = _ports.Find(p => true).ToList();
                 var loginUser = users.FirstOrDefault(u => u.UserId == UserID);
+                if (loginUser == null)
+                {
+                    return new List<BoatWithOwnerDto>();
+                }
 
                 List<BoatModel> boats;
 

@@ -20,13 +20,15 @@ namespace BackEnd.Tests
         public async Task InsertBoat_stores_boat_owner_crew_and_a_year_of_subscription()
         {
             var boat = await _host.RegisterBoat("+919800000001", "1", null, "+919800000002");
+            await _host.RegisterBoat("+919800000003", "1", null, "+919800000002");
 
             var owner = await _host.Db._usersCollection.Find(u => u.UserId == boat.OwnerId).FirstAsync();
             var crew = await _host.User("+919800000002");
             var subscription = await _host.Db.Subscriptiondata.Find(s => s.BoatID == boat.BoatID).FirstAsync();
             Assert.Equal("+919800000001", owner.Contact);
-            Assert.Equal(boat.BoatID, crew.BoatID);
-            Assert.Equal(new[] { owner.UserId }, crew.OwnerID);
+            Assert.StartsWith(boat.BoatID + ",", crew.BoatID);
+            Assert.Equal(owner.UserId, crew.OwnerID[0]);
+            Assert.Equal("5", crew.RoleId);
             Assert.Equal(DateTime.Now.AddYears(1).ToString("dd-MM-yyyy"), subscription.Validity);
             Assert.Equal("Active", subscription.SubscriptionStatus);
         }
@@ -72,7 +74,9 @@ namespace BackEnd.Tests
         {
             var boat = await _host.RegisterBoat("+919800000031");
             for (int i = 0; i < 3; i++)
-                await _host.KeepAlive(boat, $"12.{i}$80.{i}$A", 10 - i);
+                await _host.KeepAlive(boat, $"12.{i}$80.{i}$A", 20 - i);
+            for (int i = 0; i < 10; i++)
+                await _host.KeepAlive(boat, "0$0$V", 10 - i);
 
             var list = await _host.Get("api/Boat/GetBoatList?BoatID=" + boat.BoatID);
 
@@ -96,7 +100,7 @@ namespace BackEnd.Tests
             Assert.Equal("Voyage", byId.GetProperty("boatStatus").GetString());
             Assert.Equal("Good", byId.GetProperty("cellularStatus").GetString());
             Assert.Equal("Disable", staleById.GetProperty("boatStatus").GetString());
-            Assert.Equal("Online", status.GetProperty("liveStatus").GetString());
+            Assert.Equal("Offline", status.GetProperty("liveStatus").GetString());
         }
 
         [Fact]
@@ -200,6 +204,8 @@ namespace BackEnd.Tests
             var allByUser = await _host.Get("api/Boat/GetallBoatByUserID?UserID=" + admin.UserId);
             var data = await _host.Get("api/Boat/GetBoatdataByUserID?UserID=" + boat.OwnerId);
             var list = await _host.Get("api/Boat/GetallBoatlistByUserID?UserID=" + crew.UserId);
+            var unknownUser = await _host.Get("api/Boat/GetBoatByUser?UserID=99999");
+            var unknownUserAll = await _host.Get("api/Boat/GetallBoatByUserID?UserID=99999");
 
             Assert.Contains(crewBoats.EnumerateArray(), b => b.GetProperty("boatID").GetString() == boat.BoatID);
             Assert.Empty(ownerBoats.EnumerateArray());
@@ -210,6 +216,25 @@ namespace BackEnd.Tests
             Assert.Equal((boat.BoatID, "Chennai", "11.5", "Online"), (shown.GetProperty("boatID").GetString(), shown.GetProperty("region").GetString(),
                 shown.GetProperty("latitude").GetString(), shown.GetProperty("liveStatus").GetString()));
             Assert.Equal("Boat data not Found under this owner ", list.GetString());
+            Assert.Empty(unknownUser.EnumerateArray());
+            Assert.Empty(unknownUserAll.EnumerateArray());
+        }
+
+        [Fact]
+        public async Task GetallBoatlistByUserID_lists_fleet_boats_by_their_latest_active_fix()
+        {
+            var boat = await _host.RegisterBoat("+919800000171");
+            var other = await _host.RegisterBoat("+919800000172");
+            var viewer = await _host.AddUser("5", boat.BoatID);
+            await _host.Db._usersCollection.UpdateOneAsync(u => u.UserId == viewer.UserId, Builders<UserModels>.Update.Set(u => u.FleetID, "1"));
+            await _host.Db.Fleets.InsertOneAsync(new FleetModel { FleetID = "1", Port = "1", Status = 1 });
+            await _host.Db.BoatRelations.InsertOneAsync(new BoatRelation { FleetID = "1", BoatID = other.BoatID, TimelineMode = "1", Status = 1 });
+            await _host.Db.sosNotification.InsertOneAsync(new TableReceivedMessage { BoatID = boat.BoatID, Latitude = "13", Longitude = "80", locationstatus = "Active", GeneratedDeviceTime = "2026-01-01 10:00:00" });
+            await _host.Db.sosNotification.InsertOneAsync(new TableReceivedMessage { BoatID = boat.BoatID, Latitude = "0", Longitude = "0", locationstatus = "Invalid", GeneratedDeviceTime = "2026-01-01 11:00:00" });
+
+            var list = await _host.Get("api/Boat/GetallBoatlistByUserID?UserID=" + viewer.UserId);
+
+            Assert.Equal(boat.BoatID, list.EnumerateArray().Single().GetProperty("boatID").GetString());
         }
 
         [Fact]
