@@ -23,10 +23,9 @@ namespace DeviceRepository.Service
         private static long CUSTOM_EPOCH = 1420070400000L;
 
         /// <summary>
-        /// Static, so every generator instance in the process shares the last timestamp, while each
-        /// keeps its own sequence.
+        /// Kept per generator, with its sequence, so the instance lock guards all of its state.
         /// </summary>
-        private static long lastTimeStamp = -1L;
+        private long lastTimeStamp = -1L;
 
         private int nodeId;
         private long sequence;

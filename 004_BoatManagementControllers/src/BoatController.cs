@@ -494,7 +494,7 @@ namespace BoatManagement.Controllers
 
                     boatIds = _boatModel.Find(b => b.IsActive && regionIds.Contains(b.Region)).Project(b => b.BoatID).ToList();
                 }
-                else if (!string.IsNullOrEmpty(user.BoatID))
+                else if (!roleIds.Contains("4") && !string.IsNullOrEmpty(user.BoatID))
                 {
                     boatIds = user.BoatID.Split(',').Select(b => b.Trim()).Where(b => !string.IsNullOrEmpty(b)).ToList();
                 }

@@ -256,8 +256,8 @@ namespace DeviceManagement.Controllers
                                 IsActive = true,
                                 ReceivedTime = Convert.ToDateTime(CTS),
                                 Status = "1",
-                                Latitude = currentLatitude.ToString(),
-                                Longitude = currentLongitude.ToString(),
+                                Latitude = currentLatitude,
+                                Longitude = currentLongitude,
                                 DeviceSerialNo = boatDetails.DeviceSerialNo,
                                 MessageType = data,
                                 
@@ -575,8 +575,8 @@ namespace DeviceManagement.Controllers
                                 IsActive = true,
                                 ReceivedTime = Convert.ToDateTime(CTS),
                                 Status = "1",
-                                Latitude = currentLatitude.ToString(),
-                                Longitude = currentLongitude.ToString(),
+                                Latitude = currentLatitude,
+                                Longitude = currentLongitude,
                                 DeviceSerialNo = boatDetails.DeviceSerialNo,
                                 MessageType = reqType,
                                 AlertMessage = string.Empty,
@@ -1479,7 +1479,7 @@ namespace DeviceManagement.Controllers
                             { "click_action", "FLUTTER_NOTIFICATION_CLICK" },
                             { "route", "Alert" }
                             };
-                                _userService.SendNotification(user.MobileKey, title, body, Data);
+                                await _userService.SendNotification(user.MobileKey, title, body, Data);
 
 
 
@@ -1936,7 +1936,8 @@ namespace DeviceManagement.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                Log.writelog("Error GetWeatherFromKeepAlive: " + ex.Message);
+                return BadRequest();
             }
         }
     }

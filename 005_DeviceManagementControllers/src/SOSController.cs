@@ -161,9 +161,9 @@ namespace DeviceManagement.Controllers
             {
                 var message = await _deviceService.ExportSOSDatas(UserID,boatID,fromDate, toDate);
 
-                if (boatID != "0")
+                if (!string.IsNullOrEmpty(boatID) && boatID != "0")
                 {
-                    message = message.Where(a => a.BoatID == boatID).ToList();
+                    message = message?.Where(a => a.BoatID == boatID).ToList();
                 }
 
                 if (message == null || !message.Any())

@@ -294,12 +294,14 @@ namespace BackEnd.Tests
         public async Task Excel_reports_hold_the_boats_and_subscriptions()
         {
             var boat = await _host.RegisterBoat("+919800000151");
+            await _host.RegisterBoat("+919800000152", "1", null, "+919800000151");
 
             var boats = await Sheet("api/Boat/ExportBoatReport?UserID=" + boat.OwnerId);
             var subscriptions = await Sheet($"api/Boat/ExportSubscriptionReport?UserID={boat.OwnerId}&boatID={boat.BoatID}");
 
             Assert.Equal(boat.BoatID, boats.Cells[6, 1].Text);
             Assert.Equal("+919800000151", boats.Cells[6, 10].Text);
+            Assert.Equal("", boats.Cells[7, 1].Text);
             Assert.Equal("Active", subscriptions.Cells[6, 3].Text);
         }
 

@@ -68,8 +68,13 @@ namespace BackEnd.Tests
             await _host.AddUser("5", boat.BoatID, "crew-key");
 
             await _host.Message("SOSData", "002", boat, "13.1$80.3", ("sos", "1$06"));
+            await _host.Post("api/Device/SOSData", HostFixture.Packet("002", boat.DeviceID, "V", DateTime.UtcNow,
+                new { Msg = new[] { new { tps = "", tts = "2026-01-01 10:00:00", sos = "1$08" } } }));
 
-            var stored = await _host.Db.sosNotification.Find(m => m.BoatID == boat.BoatID).SingleAsync();
+            var all = await _host.Db.sosNotification.Find(m => m.BoatID == boat.BoatID).SortBy(m => m.ReceiverID).ToListAsync();
+            var stored = all[0];
+            Assert.Equal(2, all.Count);
+            Assert.Null(all[1].Latitude);
             Assert.Equal("Fire in engine area, flames spreading!", stored.AlertMessage);
             Assert.Equal("06", stored.Code);
             var pushes = _host.Pushes().Where(p => p.GetProperty("title").GetString() == "SOS Alerts").Select(p => p.GetProperty("token").GetString()).ToList();
@@ -125,6 +130,9 @@ namespace BackEnd.Tests
             Assert.Equal(Math.Round(StandIns.HttpStandIns.Compute("airTemperature", 10.5, 76.2,
                 new DateTimeOffset(DateTime.ParseExact(parts[0], "yyyyMMddHH", null), TimeSpan.Zero).ToUnixTimeSeconds()), 1).ToString(System.Globalization.CultureInfo.InvariantCulture), parts[1]);
             Assert.Equal("1", (await _host.Db.forwardMessageData.Find(f => f.CustomMessage == answer.GetProperty("message").GetString()).SingleAsync()).MessageStatus);
+            var noFix = await _host.Post("api/Device/OnDemandWeatherdata", HostFixture.Packet("005", boat.DeviceID, "V", DateTime.UtcNow,
+                new { Msg = new[] { new { tps = "", tts = "2026-01-01 10:00:00", RQD = DateTime.UtcNow.ToString("yyyyMMdd") } } }));
+            Assert.Equal(9, noFix.GetProperty("message").GetString().Split('$').Length);
         }
 
         [Fact]
