@@ -127,9 +127,7 @@ namespace BoatRepository.Service
             // Parse and FORCE UTC
             if (DateTime.TryParse(value, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var dt))
             {
-                return dt.Kind == DateTimeKind.Utc
-                    ? dt
-                    : DateTime.SpecifyKind(dt, DateTimeKind.Utc);
+                return dt;
             }
 
             return null;

@@ -1611,14 +1611,10 @@ namespace UserRepository.Service
             if (string.IsNullOrWhiteSpace(value))
                 return null;
 
+            // Text with a zone is converted to UTC; text without one is taken as UTC.
             if (DateTime.TryParse(value, null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime parsed))
             {
-                // If already UTC, return as-is
-                if (parsed.Kind == DateTimeKind.Utc)
-                    return parsed;
-
-                // Otherwise mark the parsed time as UTC (explicit intent)
-                return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
+                return parsed;
             }
 
             return null;

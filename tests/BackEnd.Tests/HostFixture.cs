@@ -124,10 +124,10 @@ namespace BackEnd.Tests
         public async Task<UserModels> AddUser(string roleId, string boatId = null, string mobileKey = null)
         {
             var id = Unique();
-            var ids = await Db._usersCollection.Find(_ => true).Project(u => u.UserId).ToListAsync();
+            using var scope = Factory.Services.CreateScope();
             var user = new UserModels
             {
-                UserId = (ids.Select(i => int.TryParse(i, out var n) ? n : 0).DefaultIfEmpty().Max() + 1).ToString(), Username = "User" + id, Contact = "+9190000" + id, Password = "pw",
+                UserId = await ActivatorUtilities.CreateInstance<UserRepository.Service.UserService>(scope.ServiceProvider).GetNextUserIdAsync(), Username = "User" + id, Contact = "+9190000" + id, Password = "pw",
                 RoleId = roleId, BoatID = boatId, MobileKey = mobileKey, IsActive = true
             };
             await Db._usersCollection.InsertOneAsync(user);
