@@ -624,14 +624,13 @@ namespace UserRepository.Service
                 // flag, device date-time with zone, arm state, message kind, then extra fields
                 // that depend on the kind.
                 var datas = landdata.Split(',');
+                if (datas.Length < 6)
+                {
+                    Log.writelog("Invalid  data length. Raw: " + landdata);
+                    return;
+                }
                 if (datas[5] == "0")
                 {
-                    if (datas.Length < 6)
-                    {
-                        Log.writelog("Invalid  data length. Raw: " + landdata);
-                        return;
-                    }
-
                     _Latitude = datas[0].Trim();
                     _Longitude = datas[1].Trim();
                     // Only "A" counts as a valid position fix. Any other letter is stored as
